@@ -12,7 +12,7 @@ namespace RensaDex
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MainPage : Xamarin.Forms.TabbedPage
     {
-        public MainPage(Worker worker, Configuration AppConfiguration, bool IsComingFromPrivacyPage = false)
+        public MainPage(Worker worker, Configuration AppConfiguration, bool FirstBoot = false)
         {
             InitializeComponent();
 

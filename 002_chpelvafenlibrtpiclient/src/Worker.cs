@@ -26,7 +26,10 @@ namespace ch.pelvafen.lib.rtpiclient
             Targets = 2,
             Itineraries = 3,
             Routings = 4,
-            Timetable = 5
+            Timetable = 5,
+            AppOpen = 6,
+            Station = 7,
+            FAVOURITES = 8
         }
 
         #endregion

@@ -24,7 +24,7 @@ namespace RensaDex.View
             InitializeComponent();
             this.AppConfiguration = appConfiguration;
             this.Worker = worker;
-            this.Title = Resources.AppResource.TextInformations;
+            this.Title = RensaDex.Resources.AppResource.TextInformations;
             // A version of 2.1.0 gives "<ProjectName> v2.1.0".
             this.ProjectVersionNameLbl.Text = AppConfiguration.ProjectName + " v" + VersionTracking.CurrentVersion;
 
@@ -33,7 +33,7 @@ namespace RensaDex.View
 
             if (Device.RuntimePlatform == Device.iOS)
             {
-                this.BackBtn.Text = Resources.AppResource.TextDone;
+                this.BackBtn.Text = RensaDex.Resources.AppResource.TextDone;
             }
         }
 
@@ -60,7 +60,7 @@ namespace RensaDex.View
                 string TestToken = "";
                 Device.BeginInvokeOnMainThread(async () =>
                 {
-                    TestToken = await this.DisplayPromptAsync(Resources.AppResource.TextSimulation, Resources.AppResource.TextActivationCode, "OK", "Cancel", null, -1, Keyboard.Numeric, "");
+                    TestToken = await this.DisplayPromptAsync(RensaDex.Resources.AppResource.TextSimulation, RensaDex.Resources.AppResource.TextActivationCode, "OK", "Cancel", null, -1, Keyboard.Numeric, "");
 
                     if (TestToken != null && TestToken != "")
                     {
@@ -69,19 +69,19 @@ namespace RensaDex.View
                         AppConfiguration.TestToken = TestToken;
                         if (Helper.CheckTestToken(AppConfiguration) == true)
                         {
-                            await this.DisplayAlert(Resources.AppResource.TextSuccess, Resources.AppResource.TextSuccessActivationCode, Resources.AppResource.TextOk);
+                            await this.DisplayAlert(RensaDex.Resources.AppResource.TextSuccess, RensaDex.Resources.AppResource.TextSuccessActivationCode, RensaDex.Resources.AppResource.TextOk);
                             Worker.IsTestModeOn = true;
                         }
                         else
                         {
-                            await this.DisplayAlert(Resources.AppResource.TextError, Resources.AppResource.TextWrongActivationCode, Resources.AppResource.TextOk);
+                            await this.DisplayAlert(RensaDex.Resources.AppResource.TextError, RensaDex.Resources.AppResource.TextWrongActivationCode, RensaDex.Resources.AppResource.TextOk);
                             // Any rejected code turns test mode off.
                             Worker.IsTestModeOn = false;
                         }
                     }
                     else if (TestToken == "")
                     {
-                        await this.DisplayAlert(Resources.AppResource.TextError, Resources.AppResource.TextFieldNotEmpty, Resources.AppResource.TextOk);
+                        await this.DisplayAlert(RensaDex.Resources.AppResource.TextError, RensaDex.Resources.AppResource.TextFieldNotEmpty, RensaDex.Resources.AppResource.TextOk);
                     }
                     // Runs on every close, including Cancel (null) and an empty entry, which leave
                     // the token and test mode unchanged.

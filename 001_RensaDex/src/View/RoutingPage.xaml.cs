@@ -611,7 +611,7 @@ namespace RensaDex.View
             catch (Exception ex)
             {
                 // Failures are only logged, so the list keeps whatever it showed before.
-                _=Output.WriteLog("SetList", ex.Message);
+                Output.WriteLog("SetList", ex.Message);
             }
         }
 

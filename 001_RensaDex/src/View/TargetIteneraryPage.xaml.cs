@@ -4,7 +4,6 @@ using ch.pelvafen.lib.rtpiclient;
 using ch.pelvafen.lib.rtpiclient.Model;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using RensaDex.Theme;
 using RensaDex.Model;
 
 namespace RensaDex.View

@@ -1,8 +1,6 @@
 using RensaDex.Resources;
 using ch.pelvafen.lib.rtpiclient;
 using ch.pelvafen.lib.rtpiclient.Model;
-using ch.pelvafen.lib.rtpiclient.Service;
-using ch.pelvafen.lib.rtpiclient.WsModel;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
