@@ -338,7 +338,8 @@ namespace ch.pelvafen.lib.rtpiclient
             catch (Exception ex)
             {
                 Output.WriteLog("GetRoutes", ex.Message);
-                GetRoutesFromServer();
+                // A reload that fails ends with no routes instead of retrying without end.
+                if (!GetRoutesFromServer()) return new List<Route>();
                 return GetRoutes(basin);
             }
         }
