@@ -53,8 +53,8 @@ namespace RensaDex.Tests
         public static string DataFolder;
         public static int Port;
         public static string BaseUrl => "http://127.0.0.1:" + Port;
-        public static readonly Answers Answers = new Answers();
-        public static ConsoleRecorder Console;
+        public static readonly Answers Replies = new Answers();
+        public static ConsoleRecorder Printed;
         public static readonly List<string> ServerLog = new List<string>();
         private static Process Server;
         private static App Running;
@@ -73,8 +73,8 @@ namespace RensaDex.Tests
         public static void StartServer()
         {
             if (Server != null) return;
-            Console = new ConsoleRecorder(System.Console.Out);
-            System.Console.SetOut(Console);
+            Printed = new ConsoleRecorder(System.Console.Out);
+            System.Console.SetOut(Printed);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -97,7 +97,7 @@ namespace RensaDex.Tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Server.Kill(); } catch (Exception) { } };
             Assert.True(ready.Wait(30000), "the transport server stand-in did not start");
             HeadlessHost.Start();
-            HeadlessHost.Input = Answers;
+            HeadlessHost.Input = Replies;
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace RensaDex.Tests
         {
             StartServer();
             StopRunning();
-            Answers.Clear();
+            Replies.Clear();
             Environment.SetEnvironmentVariable("DEVICE_OFFLINE", offline ? "1" : null);
             string configPath = Path.Combine(DataFolder, "configuration.json");
             if (fresh)

@@ -117,7 +117,9 @@ namespace RensaDex.View
             {
                 // Reached offline only when no cached copy exists, because LoadImage otherwise
                 // returns the cache.
-                await DisplayAlert(AppResource.TextTitleNoInternet, AppResource.TextContentNoInternet, "OK");
+                // Not awaited: the constructor waits for this task on the main thread, which the
+                // alert needs.
+                _ = DisplayAlert(AppResource.TextTitleNoInternet, AppResource.TextContentNoInternet, "OK");
             }
 
             return null;

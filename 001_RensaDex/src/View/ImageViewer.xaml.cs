@@ -115,7 +115,9 @@ namespace RensaDex.View
             {
                 // LoadImage returns the cache when offline, so this alert is reached only when no
                 // cached copy exists.
-                await DisplayAlert(AppResource.TextTitleNoInternet, AppResource.TextContentNoInternet, "OK");
+                // Not awaited: the constructor waits for this task on the main thread, which the
+                // alert needs.
+                _ = DisplayAlert(AppResource.TextTitleNoInternet, AppResource.TextContentNoInternet, "OK");
             }
 
             return null;
