@@ -156,7 +156,8 @@ namespace RensaDex.Tests
             worker.ItenerariesReceived = null;
             worker.RoutingReceived = null;
             worker.MessagesReceived = null;
-            HeadlessHost.Invoke(Running.SendSleep);
+            // With no server to reach, the app's sleep throws (StopMonitor has no catch): the next start goes on.
+            try { HeadlessHost.Invoke(Running.SendSleep); } catch (AggregateException) { }
             HeadlessHost.Invoke(() => worker.ChangeStatus(Worker.Status.Station));
             HeadlessHost.Invoke(Helper.StopMessageThread);
             HeadlessHost.WaitIdle();
