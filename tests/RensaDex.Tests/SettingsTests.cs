@@ -96,6 +96,20 @@ namespace RensaDex.Tests
             WaitFor(() => Printed.Since(mark).Contains("OPEN https://www.flp.example"), "the website");
             Assert.Contains("CALL +41 91 000 00 00", Printed.Since(mark));
             Assert.Contains("OPEN mailto:info@flp.example", Printed.Since(mark));
+
+            // In Italian the other information is the Italian text (the settings page makes its pages as it appears).
+            var culture = HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture);
+            HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("it-CH"));
+            try
+            {
+                Pop(app);
+                page = OpenSetting<ContactPage>(app, AppResource.TextContacts);
+                Assert.Equal(config.ClientOtherInformationIT, Find<Label>(page, "OtherInformationsLbl").Text);
+            }
+            finally
+            {
+                HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = culture);
+            }
         }
 
         [Fact]
