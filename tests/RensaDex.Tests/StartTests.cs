@@ -47,7 +47,6 @@ namespace RensaDex.Tests
 
             // The next start sends the stored checksum: the server answers no stops, and they come from the database.
             Thread.Sleep(500);
-            int mark = ServerMark;
             var again = new Worker(BaseUrl + "/rtpi", "FLP", db);
             Assert.True(again.Start(true));
             Assert.Equal(10, again.TargetList.Count);
