@@ -181,6 +181,17 @@ namespace RensaDex.Tests
             }
         });
 
+        /// <summary>Back: closes the modal page if there is one, else pops the shown navigation stack.</summary>
+        public static void Back(App app)
+        {
+            HeadlessHost.Invoke(() =>
+            {
+                INavigation navigation = Top(app).Navigation;
+                return navigation.ModalStack.Count > 0 ? navigation.PopModalAsync() : navigation.PopAsync();
+            });
+            HeadlessHost.WaitIdle();
+        }
+
         public static MainPage Tabs(App app) => HeadlessHost.Invoke(() =>
             app.MainPage as MainPage ?? (MainPage)((NavigationPage)app.MainPage).CurrentPage);
 

@@ -29,8 +29,6 @@ namespace RensaDex.Tests
             return Assert.IsType<T>(Top(app));
         }
 
-        private static void Pop(App app) { HeadlessHost.Invoke(() => Top(app).Navigation.PopAsync()); HeadlessHost.WaitIdle(); }
-
         [Fact]
         public void SettingsTab_ListsTheConfiguredPages_AndOpensThem()
         {
@@ -58,7 +56,7 @@ namespace RensaDex.Tests
             Assert.True(Helper.IsChannelEnabled("1,3"));
             Assert.False(Helper.IsChannelEnabled(""));
 
-            Pop(app);
+            Back(app);
             page = OpenSetting<NotificationPage>(app, AppResource.TextNotifications);
             list = Find<ListView>(page, "RouteNotificationList");
             Assert.Equal(new[] { false, false, false, true, false }, Items<Notification>(list).Select(n => n.IsEnabled));
@@ -102,7 +100,7 @@ namespace RensaDex.Tests
             HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("it-CH"));
             try
             {
-                Pop(app);
+                Back(app);
                 page = OpenSetting<ContactPage>(app, AppResource.TextContacts);
                 Assert.Equal(config.ClientOtherInformationIT, Find<Label>(page, "OtherInformationsLbl").Text);
             }

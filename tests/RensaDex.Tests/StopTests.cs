@@ -153,8 +153,7 @@ namespace RensaDex.Tests
             }
 
             int mark = ServerMark;
-            HeadlessHost.Invoke(() => page.Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             Assert.Equal(Worker.Status.Station, worker.ProgressStatus);
             Assert.Contains(ServerLogSince(mark), l => l.Contains("STOPMONITOR"));
         }
@@ -169,7 +168,7 @@ namespace RensaDex.Tests
             Tap(star);
             Assert.Contains(sql.GetAllFavoritesAsync().Result, f => f.Name == "Agno" && f.TargetUid == "");
 
-            HeadlessHost.Invoke(() => page.Navigation.PopAsync());
+            Back(app);
             page = OpenStop(app, "Agno");
             star = Find<FancyBox>(page, "PreferiteAnimation");
             WaitFor(() => star.IsChecked, "the checked star");
@@ -186,8 +185,7 @@ namespace RensaDex.Tests
             var timetable = (TimetablePage)Top(app);
             WaitFor(() => timetable.Items.Count == 4 && Find<CarouselView>(timetable, "CarouselViewList").ItemsSource != null, "the timetable images");
             Assert.Equal(new[] { "012_A_MAG1", "012_R_MAG1", "0S_A_MAG1", "0S_R_MAG1" }.Select(n => new Uri(TimetableUrl + n + ".png")), timetable.Items);
-            HeadlessHost.Invoke(() => timetable.Navigation.PopModalAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
 
             var list = Find<ListView>(page, "PredictionList");
             Select(list, Items<TargetItenerary>(list).Single(r => r.IsVisibleInformation));

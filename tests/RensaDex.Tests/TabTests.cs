@@ -35,8 +35,7 @@ namespace RensaDex.Tests
             WaitFor(() => map.Items.Count == 1, "the route map");
             Assert.Equal(new Uri(BaseUrl + "/images/maps/FLP/route-12.png"), map.Items[0]);
             Assert.Equal(AppResource.TextRoute + " 12", map.Title);
-            HeadlessHost.Invoke(() => map.Navigation.PopModalAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
 
             Select(list, routes[2]);
             var stops = (TargetList)Top(app);
@@ -72,13 +71,11 @@ namespace RensaDex.Tests
 
             Select(list, rows[0]);
             Assert.Equal("Agno", Find<Label>(Assert.IsType<TargetIteneraryPage>(Top(app)), "Titlelbl").Text);
-            HeadlessHost.Invoke(() => Top(app).Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             Select(list, rows[2]);
             Assert.IsType<RoutingPage>(Top(app));
             Assert.Equal(Worker.Status.Routings, worker.ProgressStatus);
-            HeadlessHost.Invoke(() => Top(app).Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             Assert.Equal(Worker.Status.FAVOURITES, worker.ProgressStatus);
 
             for (int left = 3; left > 0; left--)

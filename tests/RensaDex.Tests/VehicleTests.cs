@@ -54,8 +54,7 @@ namespace RensaDex.Tests
             // The next poll brings a new list.
             WaitFor(() => !ReferenceEquals(list.ItemsSource, stops), "the next routing poll", 15000);
 
-            HeadlessHost.Invoke(() => page.Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             Assert.Equal(Worker.Status.Itineraries, worker.ProgressStatus);
         }
 
@@ -94,8 +93,7 @@ namespace RensaDex.Tests
             FavoritesDatabase saved = Assert.Single(sql.GetAllFavoritesAsync().Result);
             Assert.Equal(("Sorengo", "1031", "3", "12", "Ponte Tresa", "1", true), (saved.Name, saved.TargetUid, saved.RouteUid, saved.Route, saved.Destination, saved.Direction, saved.IsRoutingPreferite));
 
-            HeadlessHost.Invoke(() => page.Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             var departures = (TargetIteneraryPage)Top(app);
             var list = Find<ListView>(departures, "PredictionList");
             Select(list, Items<TargetItenerary>(list).First(r => r.Line == "12" && r.Destination == "Ponte Tresa"));
@@ -148,8 +146,7 @@ namespace RensaDex.Tests
             Click(type);
             Assert.Equal(MapType.Street, map.MapType);
 
-            HeadlessHost.Invoke(() => page.Navigation.PopAsync());
-            HeadlessHost.WaitIdle();
+            Back(app);
             Assert.Equal(Worker.Status.Routings, worker.ProgressStatus);
         }
     }
