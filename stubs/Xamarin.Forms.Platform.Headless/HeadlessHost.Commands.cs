@@ -11,7 +11,8 @@ namespace Xamarin.Forms.Platform.Headless
     public static partial class HeadlessHost
     {
         // Reads lines to the end of input (call it off the main thread): a line answers the waiting alert, prompt or
-        // action sheet if any, else it is a command: tap <text>|#name, type #name <text>, tab <title>, back, show.
+        // action sheet if any, else it is a command: tap <text>|#name|<row> > <control>, type #name <text>,
+        // tab <title>, back, refresh, show.
         public static void RunCommands(TextReader input)
         {
             Start();
@@ -87,16 +88,20 @@ namespace Xamarin.Forms.Platform.Headless
                     else
                         return false;
                     return true;
+                case "refresh": // pull to refresh
+                    ListView pulled = VisibleElements(page).OfType<ListView>().FirstOrDefault(l => l.IsPullToRefreshEnabled);
+                    ((IListViewController)pulled)?.SendRefreshing();
+                    return pulled != null;
                 case "show":
                     Print($"PAGE {page.GetType().Name} \"{page.Title}\"");
-                    foreach (Element e in VisibleElements(page))
-                        if (e is Label && !string.IsNullOrWhiteSpace(TextOf(e)))
-                            Print("  " + TextOf(e).Replace('\n', ' '));
-                        else if (e is Button button)
-                            Print($"  [{button.Text}]");
-                        else if (e is ListView list)
+                    foreach (Element e in VisibleElements(NavigationPage.GetTitleView(page)).Concat(VisibleElements(page)))
+                        if (e is ListView list)
                             foreach ((object item, bool isGroup) in Rows(list).Take(30))
-                                Print((isGroup ? "  # " : "  - ") + string.Join(" · ", Strings(item)));
+                                Print((isGroup ? "  # " : "  - ") + string.Join(" · ", Strings(item)
+                                    .Concat(RowControls(list, item).Select(c => c.control is Switch s ? $"[switch: {OnOff(s)}]" : $"[{c.name}]"))));
+                        else
+                            foreach (string text in Describe(e))
+                                Print("  " + text);
                     return true;
                 default:
                     return false;
@@ -108,15 +113,26 @@ namespace Xamarin.Forms.Platform.Headless
             if (text.StartsWith("#"))
                 return Activate(page.FindByName(text.Substring(1)));
             List<Element> shown = VisibleElements(page).ToList();
+            int split = text.LastIndexOf(" > "); // <row text> > <control>
+            foreach (ListView list in split > 0 ? shown.OfType<ListView>() : new ListView[0])
+            {
+                object row = FindRow(list, text.Substring(0, split));
+                object control = row == null ? null : RowControls(list, row).FirstOrDefault(c => Same(c.name, text.Substring(split + 3))).control;
+                if (control is Switch toggle)
+                {
+                    toggle.IsToggled = !toggle.IsToggled; // raises Toggled, as a touch does
+                    return true;
+                }
+                if (control != null)
+                    return Activate(control);
+            }
             object clickable = shown.FirstOrDefault(e => e is Button b && b.Text == text)
                 ?? chain.SelectMany(p => p.ToolbarItems).FirstOrDefault(t => t.Text == text);
             if (clickable != null)
                 return Activate(clickable);
             foreach (ListView list in shown.OfType<ListView>())
             {
-                List<object> items = Rows(list).Where(r => !r.isGroup).Select(r => r.item).ToList();
-                object item = items.FirstOrDefault(i => Strings(i).Any(s => s == text))
-                    ?? items.FirstOrDefault(i => Strings(i).Any(s => s.Contains(text)));
+                object item = FindRow(list, text);
                 if (item != null)
                 {
                     list.SelectedItem = item; // raises ItemSelected
@@ -133,7 +149,8 @@ namespace Xamarin.Forms.Platform.Headless
             {
                 case Button button: button.SendClicked(); return true;
                 case ImageButton imageButton: imageButton.SendClicked(); return true;
-                case ToolbarItem item: ((IMenuItemController)item).Activate(); return true;
+                case MenuItem item: ((IMenuItemController)item).Activate(); return true; // toolbar item, context action
+                case TapGestureRecognizer tap when tap.Parent is View holder: tap.SendTapped(holder); return true;
             }
             for (Element e = target as View; e is View view; e = e.Parent)
             {
@@ -147,7 +164,7 @@ namespace Xamarin.Forms.Platform.Headless
 
         static IEnumerable<Element> VisibleElements(Element element)
         {
-            if (element is VisualElement v && !v.IsVisible)
+            if (element == null || element is VisualElement v && !v.IsVisible)
                 return new Element[0];
             return new[] { element }.Concat(element.LogicalChildren.SelectMany(VisibleElements));
         }
@@ -163,6 +180,14 @@ namespace Xamarin.Forms.Platform.Headless
                     foreach (object item in (IEnumerable)o)
                         yield return (item, false);
             }
+        }
+
+        // The first row with a string equal to text, else containing it.
+        static object FindRow(ListView list, string text)
+        {
+            List<object> items = Rows(list).Where(r => !r.isGroup).Select(r => r.item).ToList();
+            return items.FirstOrDefault(i => Strings(i).Any(s => s == text))
+                ?? items.FirstOrDefault(i => Strings(i).Any(s => s.Contains(text)));
         }
 
         // An item's non-empty public string property values (the item itself if it is a string).
