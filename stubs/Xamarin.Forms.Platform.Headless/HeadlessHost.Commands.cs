@@ -98,7 +98,7 @@ namespace Xamarin.Forms.Platform.Headless
                         if (e is ListView list)
                             foreach ((object item, bool isGroup) in Rows(list).Take(30))
                                 Print((isGroup ? "  # " : "  - ") + string.Join(" · ", Strings(item)
-                                    .Concat(RowControls(list, item).Select(c => c.control is Switch s ? $"[switch: {OnOff(s)}]" : $"[{c.name}]"))));
+                                    .Concat(isGroup ? new string[0] : RowControls(list, item).Select(c => c.control is Switch s ? $"[switch: {OnOff(s)}]" : $"[{c.name}]"))));
                         else
                             foreach (string text in Describe(e))
                                 Print("  " + text);

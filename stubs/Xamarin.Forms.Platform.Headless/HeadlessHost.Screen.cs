@@ -1,6 +1,5 @@
 // Stand-in for a Xamarin.Forms platform (renderer), which cannot be had here: what the screen shows, as text.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -82,7 +81,7 @@ namespace Xamarin.Forms.Platform.Headless
         // A row's cell, made from the list's template once per item, as a renderer makes it when the row comes into view.
         static Cell CellOf(ListView list, object item)
         {
-            if (item == null || list.ItemTemplate == null || list.IsGroupingEnabled && item is IEnumerable && !(item is string))
+            if (item == null || list.ItemTemplate == null)
                 return null;
             return cells.GetValue(item, i =>
             {
