@@ -60,11 +60,10 @@ namespace ch.pelvafen.lib.rtpiclient
         /// </summary>
         private void InitializeTables()
         {
-            // These creates are not awaited, so the later inserts can be queued before a table
-            // exists.
-            Database.CreateTableAsync<TargetDatabase>();
-            Database.CreateTableAsync<FavoritesDatabase>();
-            Database.CreateTableAsync<NotificationDatabase>();
+            // Each create is waited for, so no later insert can run before its table exists.
+            Database.CreateTableAsync<TargetDatabase>().Wait();
+            Database.CreateTableAsync<FavoritesDatabase>().Wait();
+            Database.CreateTableAsync<NotificationDatabase>().Wait();
 
             // Uid 0 is the global notification switch; it is inserted without an existence check
             // on every construction.
@@ -331,10 +330,10 @@ namespace ch.pelvafen.lib.rtpiclient
             foreach (FavoritesDatabase Favorite in Favorites)
             {
                 // An itinerary favourite matches on target, route and direction together; a null
-                // field matches only a null column.
-                if (Favorite.TargetUid == itenerary.Target
-                    && Favorite.RouteUid == itenerary.Route
-                    && Favorite.Direction == itenerary.Dir)
+                // field matches the empty string it is saved as.
+                if (Favorite.TargetUid == (itenerary.Target ?? "")
+                    && Favorite.RouteUid == (itenerary.Route ?? "")
+                    && Favorite.Direction == (itenerary.Dir ?? ""))
                 {
                     Result = true;
                 }
@@ -357,9 +356,9 @@ namespace ch.pelvafen.lib.rtpiclient
                     // Rows with an empty name are skipped; a null Name still passes the check.
                     if (TargetDatabase != null && TargetDatabase.Name != "")
                     {
-                        // Discarded without waiting, so true is returned before the inserts finish
-                        // and insert errors are not caught.
-                        _ = Database.InsertAsync(TargetDatabase);
+                        // Waited for, so a failed write is caught and reported as false; a row
+                        // whose Id is already stored is replaced with the newer one.
+                        Database.InsertOrReplaceAsync(TargetDatabase).Wait();
                     }
                 }
 
@@ -434,8 +433,8 @@ namespace ch.pelvafen.lib.rtpiclient
         {
             try
             {
-                // Not awaited, so a failed insert is not caught and true is always returned.
-                _ = Database.InsertAsync(Notification);
+                // Waited for, so a failed insert is caught and reported as false.
+                Database.InsertAsync(Notification).Wait();
                 return true;
             }
             catch (Exception ex)
@@ -601,8 +600,8 @@ namespace ch.pelvafen.lib.rtpiclient
                 Identifier Identifier = new()
                 {
                     Id = Target.Id.ToString(),
-                    Lat = Target.Lat.ToString(),
-                    Lon = Target.Lon.ToString(),
+                    Lat = Target.Lat.ToString(CultureInfo.InvariantCulture),
+                    Lon = Target.Lon.ToString(CultureInfo.InvariantCulture),
                     Code = Target.Code,
                     Routes = Target.Routes,
 

@@ -338,8 +338,9 @@ namespace ch.pelvafen.lib.rtpiclient
             catch (Exception ex)
             {
                 Output.WriteLog("GetRoutes", ex.Message);
-                // A reload that fails ends with no routes instead of retrying without end.
-                if (!GetRoutesFromServer()) return new List<Route>();
+                // A reload that fails, or brings no basin, ends with no routes instead of retrying
+                // without end.
+                if (!GetRoutesFromServer() || BasinsList.List.Count == 0) return new List<Route>();
                 return GetRoutes(basin);
             }
         }
@@ -437,7 +438,7 @@ namespace ch.pelvafen.lib.rtpiclient
                 string contentResponse = GetResponseContent(request).Result;
                 ResponseTarget res = JsonSerializer.Deserialize<ResponseTarget>(contentResponse);
 
-                if (res != null)
+                if (res != null && res.status == "OK")
                 {
                     // The session source from this reply is sent with every later request.
                     Source = res.source;
@@ -476,12 +477,13 @@ namespace ch.pelvafen.lib.rtpiclient
         }
 
         /// <summary>
-        /// async void: callers cannot await or observe failures here; each stop save is started
-        /// without being awaited.
+        /// async void: callers cannot await or observe failures here; the checksum is stored only
+        /// when every stop was saved.
         /// </summary>
         private async void LoadTargetsFromServer(ResponseTarget Response)
         {
             targetslist = Response.data;
+            bool saved = true;
             foreach (Target target in targetslist)
             {
                 foreach (Identifier Id in target.Identifiers)
@@ -490,17 +492,18 @@ namespace ch.pelvafen.lib.rtpiclient
                     {
                         Route r = GetRouteById(rd.uid);
                         // ttfn = external route code, direction letter and stop code, e.g.
-                        // "012_A_34"; a route uid missing from the origin basin makes r null here.
+                        // "012_A_34"; a route uid missing from the origin basin leaves it unset.
+                        if (r == null) continue;
                         rd.ttfn = r.External + "_" + MapDirectionToText(rd.dir.ToString()) + "_" + Id.Code;
                     }
                 }
 
-                Database.SaveTargetAsync(target);
+                saved &= Database.SaveTargetAsync(target);
             }
 
             // Settings row 2 holds the stop checksum that SetCRCFromDatabase reads at the next
             // Start.
-            await Database.UpdateSettingsAsync(new SettingsDatabase()
+            if (saved) await Database.UpdateSettingsAsync(new SettingsDatabase()
             {
                 Id = 2,
                 Name = "TargetCRC",
@@ -583,9 +586,9 @@ namespace ch.pelvafen.lib.rtpiclient
                             // every remaining message in the batch.
                             DateTime date = DateTime.ParseExact(msg.dateStop, "yyyy-MM-ddTH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
-                            // Only messages with clear "0" that end after the current local time
+                            // Only messages with clear "0" that end after the current UTC time
                             // are kept.
-                            if (msg.clear == "0" && date > DateTime.Now)
+                            if (msg.clear == "0" && date > DateTime.UtcNow)
                             {
                                 messagesList.Add(msg);
                             }

@@ -1,7 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ch.pelvafen.lib.rtpiclient;
 using ch.pelvafen.lib.rtpiclient.Model;
 using Plugin.Permissions;
@@ -45,12 +50,73 @@ namespace RensaDex.Tests
             Assert.Contains(worker.RoutingTargets, r => r.UID == "1081");
             worker.ChangeStatus(Worker.Status.Station);
 
-            // The next start sends the stored checksum: the server answers no stops, and they come from the database.
+            // The next start sends the stored checksum: the server answers no stops, and they come from the database,
+            // their coordinates as sent whatever the culture.
             Thread.Sleep(500);
-            var again = new Worker(BaseUrl + "/rtpi", "FLP", db);
-            Assert.True(again.Start(true));
-            Assert.Equal(10, again.TargetList.Count);
-            Assert.Equal(",1,2,3,", again.TargetList.First(t => t.Name == "Lugano Stazione").Identifiers[0].Routes);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var again = new Worker(BaseUrl + "/rtpi", "FLP", db);
+                Assert.True(again.Start(true));
+                Assert.Equal(10, again.TargetList.Count);
+                Assert.Equal(",1,2,3,", again.TargetList.First(t => t.Name == "Lugano Stazione").Identifiers[0].Routes);
+                Identifier id = again.GetTargetIdentifier("1001");
+                Assert.Equal(("46.0054", "8.9468"), (id.Lat, id.Lon));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            // Stops stored from an older list (another checksum) are replaced by the server's.
+            var stored = new SQLite.SQLiteAsyncConnection(Path.Combine(DataFolder, db));
+            stored.ExecuteAsync("UPDATE TargetDatabase SET Name = 'Old name' WHERE Id = 1031").Wait();
+            stored.ExecuteAsync("UPDATE SettingsDatabase SET Value = '1' WHERE Id = 2").Wait();
+            Assert.True(new Worker(BaseUrl + "/rtpi", "FLP", db).Start(true));
+            Thread.Sleep(500);
+            var next = new Worker(BaseUrl + "/rtpi", "FLP", db);
+            Assert.True(next.Start(true));
+            Assert.Equal("Sorengo", next.GetTargetById("1031").Name);
+        }
+
+        /// <summary>A server on a free loopback port answering each request type with the given JSON ("{}" for the others).</summary>
+        private static string Serve(params (string type, string json)[] answers)
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/";
+            tcp.Stop();
+            var http = new HttpListener();
+            http.Prefixes.Add(url);
+            http.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context = http.GetContext();
+                    string query = WebUtility.UrlDecode(context.Request.Url.Query);
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answers.FirstOrDefault(a => query.Contains(a.type)).json ?? "{}"));
+                    context.Response.Close();
+                }
+            });
+            return url + "rtpi";
+        }
+
+        [Fact]
+        public void Library_ServerWithNoRoutesOrARefusedStopList_OrAStopOnAnUnknownRoute_StartsWithWhatItHas()
+        {
+            string db = "answers-" + Guid.NewGuid().ToString("N") + ".db3";
+            var worker = new Worker(Serve(("GETROUTES", "{\"source\":\"s\",\"data\":{}}"), ("GETFULLTARGETS", "{\"source\":\"s\",\"status\":\"KO\"}")), "FLP", db);
+            Assert.False(worker.Start(true));
+            Assert.Null(worker.TargetList);
+            Assert.Empty(worker.GetRoutes("FLP"));
+
+            const string route = "{\"Uid\":1,\"External\":\"1\",\"Code\":\"1\",\"ShortCode\":\"1\"}";
+            const string stop = "{\"Name\":\"Agno\",\"Identifiers\":[{\"Id\":\"1071\",\"Code\":\"AGN1\",\"Lat\":\"45.9995\",\"Lon\":\"8.901\",\"Routes\":\"1,9\",\"RoutesDirections\":[{\"uid\":1,\"dir\":1},{\"uid\":9,\"dir\":1}]}]}";
+            worker = new Worker(Serve(("GETROUTES", "{\"source\":\"s\",\"data\":{\"FLP\":[" + route + "]}}"), ("GETFULLTARGETS", "{\"source\":\"s\",\"status\":\"OK\",\"CRC\":5,\"data\":[" + stop + "]}")), "FLP", db);
+            Assert.True(worker.Start(true));
+            Assert.Equal(new[] { "01_A_AGN1", null }, worker.GetTargetById("1071").Identifiers[0].RoutesDirections.Select(rd => rd.ttfn));
         }
 
         [Fact]
