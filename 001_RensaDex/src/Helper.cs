@@ -535,11 +535,14 @@ namespace RensaDex
             MessageThread.Elapsed += (sender, e) =>
             {
                 // The list is captured by reference. If it is emptied elsewhere, the banner hides
-                // and the timer stops on the next tick.
+                // on the main thread and the timer stops on the next tick.
                 if (Messages == null || Messages.Count == 0)
                 {
-                    MessageFrame.IsVisible = false;
-                    Grid.SetRowSpan(CurrentListView, 2);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        MessageFrame.IsVisible = false;
+                        Grid.SetRowSpan(CurrentListView, 2);
+                    });
                     MessageThread.Enabled = false;
                     return;
                 }

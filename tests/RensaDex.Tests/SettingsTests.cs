@@ -47,6 +47,11 @@ namespace RensaDex.Tests
             var list = Find<ListView>(page, "RouteNotificationList");
             Assert.Equal(new[] { AppResource.TextEnableAllNotifications }, Items<Notification>(list).Select(n => n.RouteName));
             Assert.True(Helper.IsChannelEnabled("1"));
+            // A row binding its switch is no flip: the list is not drawn again.
+            object shown = HeadlessHost.Invoke(() => list.ItemsSource);
+            CellOf(list, Items<Notification>(list)[0]);
+            HeadlessHost.WaitIdle();
+            Assert.Same(shown, HeadlessHost.Invoke(() => list.ItemsSource));
 
             Toggle(list, 0, false);
             Assert.Equal(new[] { AppResource.TextEnableAllNotifications, "Route 1", "Route 2", "Route 12", "Route S" }, Items<Notification>(list).Select(n => n.RouteName));

@@ -59,6 +59,8 @@ namespace RensaDex.Tests
             var stops = Tab<TargetList>(app, AppResource.TextStops);
             var label = Find<Label>(stops, "NoDataLbl");
             Assert.True(HeadlessHost.Invoke(() => label.IsVisible && label.Text == AppResource.TextNoStops));
+            HeadlessHost.Invoke(() => Find<SearchBar>(stops, "TargetEntry").Text = "Agno");
+            Assert.True(HeadlessHost.Invoke(() => label.IsVisible && label.Text == AppResource.TextNoStops));
         }
 
         [Fact]
@@ -69,6 +71,7 @@ namespace RensaDex.Tests
             var near = Find<ListView>(stops, "NearestTargetListView");
             var noData = Find<Label>(stops, "NoDataLbl");
             ToolbarItem button = HeadlessHost.Invoke(() => stops.ToolbarItems[0]);
+            var culture = HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture);
             try
             {
                 Environment.SetEnvironmentVariable("DEVICE_LOCATION", "46.0054,8.9468");
@@ -102,10 +105,18 @@ namespace RensaDex.Tests
                 Click(button);
                 Click(button);
                 WaitFor(() => noData.IsVisible && noData.Text == AppResource.TextNoStopsWithinRadius && !near.IsVisible, "no stops in range");
+
+                // In a culture with a decimal comma, the stops' coordinates still read as sent.
+                Environment.SetEnvironmentVariable("DEVICE_LOCATION", "46.0054,8.9468");
+                HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"));
+                Click(button);
+                Click(button);
+                WaitFor(() => Items<NearestTarget>(near).FirstOrDefault()?.TargetName == "Lugano Stazione" && near.IsVisible, "stops near me in German");
             }
             finally
             {
                 Environment.SetEnvironmentVariable("DEVICE_LOCATION", null);
+                HeadlessHost.Invoke(() => System.Globalization.CultureInfo.CurrentCulture = culture);
             }
         }
 
@@ -152,6 +163,11 @@ namespace RensaDex.Tests
                 config.PredictionType = "Previsto";
             }
 
+            // Line S missing from the loaded routes: its departures keep their row, its no-schedule row goes.
+            List<Route> routes = worker.GetRoutes("FLP");
+            HeadlessHost.Invoke(() => routes.RemoveAll(r => r.ShortCode == "S"));
+            WaitFor(() => Items<TargetItenerary>(list).Any(r => r.Line == "S") && !Items<TargetItenerary>(list).Any(r => r.IsVisibleInformation), "the rows of a line missing from the routes");
+
             int mark = ServerMark;
             Back(app);
             Assert.Equal(Worker.Status.Station, worker.ProgressStatus);
@@ -180,6 +196,8 @@ namespace RensaDex.Tests
         public void StopTimetable_InfoButtonShowsOneImagePerLineDirection_NoScheduleRowShowsItsDirection()
         {
             App app = Start();
+            // The no-schedule row shows the route's Code, here other than its ShortCode.
+            WorkerOf(app).GetRoutes("FLP").Single(r => r.ShortCode == "S").Code = "S1";
             TargetIteneraryPage page = OpenStop(app, "Magliaso Paese");
             Click(Find<ImageButton>(page, "AllTimeTableButton"));
             var timetable = (TimetablePage)Top(app);

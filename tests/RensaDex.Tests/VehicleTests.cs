@@ -68,10 +68,16 @@ namespace RensaDex.Tests
             HeadlessHost.WaitIdle();
 
             var stops = new[] { 1, 2, 0, 1, 3 }.Select((status, i) => new RoutingTarget { Status = status, Name = Line12[i], UID = "x" + i, Time = "10:0" + i }).ToList();
-            typeof(Worker).GetField("routingTargets", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(worker, stops);
+            // An empty answer swaps the list for the no-schedule label; the next filled one brings the list back.
+            FieldInfo routing = typeof(Worker).GetField("routingTargets", BindingFlags.NonPublic | BindingFlags.Instance);
+            routing.SetValue(worker, new List<RoutingTarget>());
+            worker.RoutingReceived.Invoke(null, null);
+            Assert.True(HeadlessHost.Invoke(() => Find<Label>(page, "NoDataLbl").IsVisible));
+            routing.SetValue(worker, stops);
             typeof(Worker).GetField("distanceperc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(worker, 0.45);
             worker.RoutingReceived.Invoke(null, null);
             HeadlessHost.WaitIdle();
+            Assert.True(HeadlessHost.Invoke(() => Find<ListView>(page, "RoutingListView").IsVisible && !Find<Label>(page, "NoDataLbl").IsVisible));
 
             System.Drawing.Color green = Color.Green, grey = Color.FromHex("#CECDD0");
             Assert.Equal(new[] { green, green, grey, grey, green }, stops.Select(s => s.CircleColor));
@@ -117,6 +123,12 @@ namespace RensaDex.Tests
             var timetable = (TimetablePage)Top(app);
             WaitFor(() => timetable.Items.Count == 1, "the timetable image");
             Assert.Equal(new Uri("http://timetables.example/images/theoretical/012_A_LAG1.png"), timetable.Items[0]);
+
+            // A tap on the last stop, then back: the departures are polled again.
+            Back(app);
+            Select(list, stops.Last());
+            Back(app);
+            Assert.Equal(Worker.Status.Itineraries, WorkerOf(app).ProgressStatus);
         }
 
         [Fact]

@@ -67,6 +67,9 @@ namespace RensaDex.View
         private void RenderComponent()
         {
             Device.BeginInvokeOnMainThread(() => {
+                // A second batch may queue a render before the first one ran; only the first
+                // draws.
+                if (!IsFirstOpening) return;
 
                 MapActivityIndicator.IsVisible = false;
                 RoutingMap.IsVisible = true;

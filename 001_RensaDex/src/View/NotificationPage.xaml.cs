@@ -106,7 +106,7 @@ namespace RensaDex.View
 
             //configuration list
             FillAllNotificationList();
-            FillAllRoutesList(Routes, RoutesStatus);
+            FillAllRoutesList(Routes, RoutesStatus ?? new List<NotificationDatabase>());
         }
 
         void RenderList()
@@ -182,8 +182,8 @@ namespace RensaDex.View
         {
             foreach (var route in Routes)
             {
-                // A route with no database row keeps this default entry.
-                NotificationDatabase SelectedRoute = new NotificationDatabase();
+                // A route with no database row stays null and gets no entry.
+                NotificationDatabase SelectedRoute = null;
 
                 foreach(var dbRoute in RoutesStatus)
                 {
@@ -214,7 +214,9 @@ namespace RensaDex.View
         {
             Model.Notification SelectedItem = ((Switch)sender).BindingContext as Model.Notification;
 
-            if(SelectedItem == null)
+            // The switch is bound one way, so a Toggled raised by a row binding it carries the
+            // value the item already holds; only a flip by the user goes on.
+            if(SelectedItem == null || SelectedItem.IsEnabled == e.Value)
             {
                 return;
             }

@@ -506,6 +506,9 @@ namespace RensaDex.View
             {
                 
                 RoutingListView.ItemsSource = Worker.RoutingTargets;
+                // An earlier empty answer may have swapped the list for the no-schedule label.
+                RoutingListView.IsVisible = true;
+                NoDataLbl.IsVisible = false;
                 // Each refresh recentres the list on the highlighted stop until the user scrolls
                 // once. After that the user's position is kept.
                 if (!HasScrolled)
@@ -623,7 +626,6 @@ namespace RensaDex.View
         {
             if (e.SelectedItem != null)
             {
-                IsGoingToTimeTable = true;
                 // Controllo
                 RoutingTarget Target = (RoutingTarget)e.SelectedItem;
                 // The last stop of the trip opens no timetable: the tap only clears the selection,
@@ -649,6 +651,7 @@ namespace RensaDex.View
                     {
                         // The message thread is stopped before the timetable is shown modally.
                         Helper.StopMessageThread();
+                        IsGoingToTimeTable = true;
                         if (Device.RuntimePlatform == "Android")
                         {
                             // Get Page color

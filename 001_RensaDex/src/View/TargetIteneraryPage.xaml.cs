@@ -200,9 +200,9 @@ namespace RensaDex.View
             foreach(Tuple<string, string> key in lines.Keys)
             {
                 string line = lines[key][0].RouteCode;
-                // GetRouteProperties returns null when no route has this ShortCode; the colours
-                // and icon below read from it without a check.
-                Route routeProperties = GetRouteProperties(line);
+                // GetRouteProperties returns null when no route has this ShortCode; the row then
+                // takes a blank route, so default colours and no icon.
+                Route routeProperties = GetRouteProperties(line) ?? new Route();
                 string destination = lines[key][0].Dest;
                 string time1 = "";
                 string time2 = "";
@@ -448,7 +448,7 @@ namespace RensaDex.View
                     Identifier identifierTargetStop = Worker.GetTargetIdentifier(Prediction.Target);
                     Route routeReadedToTarget = Worker.GetRouteById(ushort.Parse(Prediction.Route));
                     //Check if theoretical prediction is the same that the target stop
-                    if ((routeReadedToTarget.External + "_" + Helper.MapDirectionToText(Prediction.Dir) + "_" + identifierTargetStop.Code) == Route.ttfn || Route.des == Prediction.Destination)
+                    if ((routeReadedToTarget?.External + "_" + Helper.MapDirectionToText(Prediction.Dir) + "_" + identifierTargetStop.Code) == Route.ttfn || Route.des == Prediction.Destination)
                     {
                         return true;
                     }
@@ -483,9 +483,9 @@ namespace RensaDex.View
             {
                 if (!IsTheoriticalPrediction(Route, Predictions) && Route.des != Target.Name)
                 {
-                    // Looked up by uid; a uid missing from Routes returns null, which the
-                    // initializer below dereferences.
+                    // Looked up by uid; a uid missing from Routes gets no row.
                     Route routeToRealTimeTarget = GetRoutePropertiesByUid(Route.uid);
+                    if (routeToRealTimeTarget == null) continue;
 
                     // Placeholder row: the text of TextNoItenerarySchedule fills Time1 across all
                     // three columns, and IsVisibleInformation marks it so a tap opens the
@@ -695,9 +695,9 @@ namespace RensaDex.View
             // ttfn; real rows load routings and push the routing page.
             if (targetItenerary.IsVisibleInformation)
             {
-                // GetRouteDirection reads route.Uid, so a line code with no matching route would
-                // fail here.
-                Route route = GetRouteProperties(targetItenerary.Line);
+                // Placeholder rows carry the route uid in Route and the route's Code in Line, so
+                // the route is looked up by uid.
+                Route route = GetRoutePropertiesByUid(int.Parse(targetItenerary.Route));
                 RouteDirection routeDirection = GetRouteDirection(route, targetItenerary.Destination);
 
                 if (Helper.IsInternetAvailable())

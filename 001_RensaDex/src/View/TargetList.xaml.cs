@@ -16,7 +16,7 @@ namespace RensaDex.View
     public partial class TargetList : ContentPage
     {
         #region variables
-        List<TargetGrouped> TargetsGrouped;
+        List<TargetGrouped> TargetsGrouped = new List<TargetGrouped>();
         List<Target> IncomingTarget;
         Model.Configuration AppConfiguration;
         ColorTypeConverter ColorConverter;
@@ -415,20 +415,17 @@ namespace RensaDex.View
                         double distance = -1;
                         foreach (Identifier id in t.Identifiers)
                         {
-                            // Lat and Lon are parsed with the current culture. A parse failure is
-                            // caught below, and the whole lookup then returns null, which the
-                            // caller treats like a missing location permission.
-                            double lat1 = double.Parse(id.Lat);
-                            double lon1 = double.Parse(id.Lon);
+                            // Lat and Lon are sent with a "." separator, so they are parsed with
+                            // the invariant culture whatever the device's.
+                            double lat1 = double.Parse(id.Lat, System.Globalization.CultureInfo.InvariantCulture);
+                            double lon1 = double.Parse(id.Lon, System.Globalization.CultureInfo.InvariantCulture);
                             // The helper returns kilometres and this multiplies them by 1000, so
                             // Distance and RadiusLimit are both in metres.
                             double Distance = Helper.GetDistanceFromLatLonInKm(lat1, lon1, UserLocation.Latitude, UserLocation.Longitude) * 1000;
 
-                            // A stop with several identifiers keeps the distance of the last
-                            // identifier inside the radius, not the smallest one. For example,
-                            // with identifiers at 120 m and then 80 m, 80 m is kept, but with 80 m
-                            // and then 120 m, 120 m is kept.
-                            if (Distance <= RadiusLimit)
+                            // A stop with several identifiers inside the radius keeps the smallest
+                            // distance, so identifiers at 120 m and 80 m give 80 m in either order.
+                            if (Distance <= RadiusLimit && (distance < 0 || Distance < distance))
                             {
                                 TargetLocationFound = true;
                                 distance = Distance;
@@ -509,10 +506,10 @@ namespace RensaDex.View
             {
                 Helper.DeleteItenerariesOpen();
 
-                List<int> TargetIds = Helper.GetTargetIds(CurrentTarget);
+                // The ids come from the row's own stop, the one the page is opened with, even when
+                // another stop shares its name.
+                List<int> TargetIds = Helper.GetTargetIds(ItemSelected.CurrentTarget);
                 this.Worker.LoadIteneraries(TargetIds, false);
-                // Here the page is opened with ItemSelected.CurrentTarget, while the ids loaded
-                // above come from the target found by name in IncomingTarget.
                 Helper.ApplicationStack[StackRootPage].PushAsync(new TargetIteneraryPage(ItemSelected.CurrentTarget, Worker, AppConfiguration, StackRootPage));
             }
             //nullify the item when returning

@@ -53,8 +53,8 @@ namespace RensaDex.View
                 DoneBtn.IconImageSource = IconManager.Done;
             }
             Worker = worker;
+            LoadingActivityIndicator.IsRunning = true;
             Task.Run(() => {
-                LoadingActivityIndicator.IsRunning = true;
                 RenderComponent(worker, Identifiers);
             });
         }
@@ -89,9 +89,9 @@ namespace RensaDex.View
 
         private void RenderSinglePage(string imageUrl)
         {
+            LoadingActivityIndicator.IsRunning = true;
             Task.Run(() =>
             {
-                LoadingActivityIndicator.IsRunning = true;
                 RenderComponentSinglePage(new Uri(imageUrl));
             });
         }
@@ -101,8 +101,10 @@ namespace RensaDex.View
             string BUrl = "http://timetables.example/images/theoretical/";
             string LineId = routeDirection.uid.ToString();
             string Direction = Helper.MapDirectionToText(routeDirection.dir.ToString());
-            // The uid is parsed as ushort, so a value above 65535 or a negative one throws here.
+            // The uid is parsed as ushort, so a value above 65535 or a negative one throws here. A
+            // route missing from the loaded list gives no address.
             Route route = Worker.GetRouteById(ushort.Parse(LineId));
+            if (route == null) return null;
             // The order of these parts sets the file name: line, direction, then stop code.
             List<string> Params = new List<string> { route.External, Direction, identifier.Code };
             return Helper.GetUrlImage(BUrl, Params, "_", "png");
@@ -120,7 +122,7 @@ namespace RensaDex.View
                 foreach (RouteDirection routeDirection in itemIdentifier.RoutesDirections)
                 {
                     var UrlImage = GetImageUrl(itemIdentifier, routeDirection);
-                    if (!UrlDictionary.ContainsKey(UrlImage))
+                    if (UrlImage != null && !UrlDictionary.ContainsKey(UrlImage))
                     {
                         Output.WriteLog("RenderComponent", UrlImage);
                         UrlDictionary.Add(UrlImage, "");

@@ -111,7 +111,7 @@ namespace RensaDex.View {
             }
         }
 
-        public async void LoadTargetsFromDatabase() {
+        public async Task LoadTargetsFromDatabase() {
 
             List<FavoritesDatabase> PreferiteTargets = await SQL.GetAllFavoritesAsync();
 
@@ -141,9 +141,9 @@ namespace RensaDex.View {
             base.OnAppearing();
         }
 
-        public void ReloadData() {
+        public async void ReloadData() {
             PreferiteListView.IsRefreshing = true;
-            LoadTargetsFromDatabase();
+            await LoadTargetsFromDatabase();
             PreferiteListView.IsRefreshing = false;
         }
 
