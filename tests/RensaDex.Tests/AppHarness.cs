@@ -75,10 +75,7 @@ namespace RensaDex.Tests
             if (Server != null) return;
             Printed = new ConsoleRecorder(System.Console.Out);
             System.Console.SetOut(Printed);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
 
             // stubs/RtpiServer/bin/<configuration>/net10.0/RtpiServer.dll, beside this run's own output.
             string output = Path.GetDirectoryName(typeof(AppHarness).Assembly.Location);
@@ -105,6 +102,16 @@ namespace RensaDex.Tests
         /// files) whose saved configuration points at this run's server; otherwise the data of the last
         /// start stays. serverUrl replaces the saved ServerUrl (an unreachable server).
         /// </summary>
+        /// <summary>A loopback port nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public static App Start(bool fresh = true, string testToken = "", bool offline = false, bool consent = true, string serverUrl = null)
         {
             StartServer();

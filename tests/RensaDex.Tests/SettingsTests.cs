@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using ch.pelvafen.lib.rtpiclient;
 using ch.pelvafen.lib.rtpiclient.Model;
 using RensaDex.Model;
@@ -206,10 +204,7 @@ namespace RensaDex.Tests
         public void OfflineStart_UsesStoredStops_WarnsAndRefusesToOpenStops_RoutesEndEmptyWithNoServer()
         {
             Start();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int closed = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int closed = FreePort();
 
             int mark = HostLogMark;
             App app = Start(fresh: false, offline: true, serverUrl: "http://127.0.0.1:" + closed + "/rtpi");

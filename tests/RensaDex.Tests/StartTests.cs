@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -83,10 +82,7 @@ namespace RensaDex.Tests
         /// <summary>A server on a free loopback port answering each request type with the given JSON ("{}" for the others).</summary>
         private static string Serve(params (string type, string json)[] answers)
         {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/";
-            tcp.Stop();
+            string url = "http://127.0.0.1:" + FreePort() + "/";
             var http = new HttpListener();
             http.Prefixes.Add(url);
             http.Start();
