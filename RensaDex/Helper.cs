@@ -62,10 +62,10 @@ namespace RensaDex
             // Each platform supplies the font setting through its IFontHelper. Platforms other
             // than Android and iOS get DefaultHeight with a null Platform and Status.
             String sizeDimension = DependencyService.Get<IFontHelper>().GetUserFont();
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
                 return GetRowHeightFromAndroid(sizeDimension, DefaultHeight,Scale);
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
                 return GetRowHeightFromiOS(sizeDimension, DefaultHeight,Scale);
 
             return new OSFont() { HasIncreaseFont = false, RowHeight = DefaultHeight, Platform = null };

@@ -25,7 +25,7 @@ namespace RensaDex
         {
             // White icons are used only on Android, and only when the configuration sets
             // InvertIconsColor.
-            if (Xamarin.Forms.Device.RuntimePlatform != "Android" || !IsIconInverted()) return false;
+            if (Xamarin.Forms.Device.RuntimePlatform != Xamarin.Forms.Device.Android || !IsIconInverted()) return false;
             return true;
         }
 

@@ -35,7 +35,7 @@ namespace RensaDex.View
             Title = AppResource.TextRoutes;
 
             DefaultHeightListRow = 66;
-            if (Device.RuntimePlatform == "Android" && AppConfiguration.IsRouteIconCircular)
+            if (Device.RuntimePlatform == Device.Android && AppConfiguration.IsRouteIconCircular)
             {
                 DefaultHeightListRow = 60;
             }
@@ -122,7 +122,7 @@ namespace RensaDex.View
                 routeRenderer.FrameCornerRadius = 0;
                 if (AppConfiguration.IsRouteIconCircular)
                 {
-                    if (Device.RuntimePlatform == "Android")
+                    if (Device.RuntimePlatform == Device.Android)
                     {
                         routeRenderer.FrameCornerRadius = 35;
                     }

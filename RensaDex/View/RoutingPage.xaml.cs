@@ -51,11 +51,11 @@ namespace RensaDex.View
             Itenerary = itenerary;
             Worker = worker;
             Target = target;
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 Titlelbl.Margin = new Thickness(10, 0, 0, 0);
             }
-            else if (Device.RuntimePlatform == "Android")
+            else if (Device.RuntimePlatform == Device.Android)
             {
                 Titlelbl.Margin = new Thickness(0, 0, 0, 0);
             }
@@ -70,7 +70,7 @@ namespace RensaDex.View
             // Base row height read from the XAML (40 on Android, 37 on iOS) before the font helper
             // scales it.
             DefaultHeightListRow = RoutingListView.RowHeight;
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 // Android scales rows by the user's font with factor 1.5, iOS with 1.
                 FontSelected = Helper.GetRowHeigthByUserFont(DefaultHeightListRow, 1.5);
@@ -94,7 +94,7 @@ namespace RensaDex.View
 
         private void SetiOSFontTitle()
         {
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 // On iOS the three largest accessibility size categories, or an increased font,
                 // get a 21-point title.
@@ -263,7 +263,7 @@ namespace RensaDex.View
         {
             // Set circle icon
             TargetRouting.ImageSource = "Circle.png";
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 TargetRouting.ImageLayout = new Thickness(5, 0, 0, 0);
             }
@@ -277,21 +277,21 @@ namespace RensaDex.View
             // because no segment follows it.
             if(!TargetRouting.IsNotStartPoint || !TargetRouting.IsNotEndPoint)
             {
-                if (Device.RuntimePlatform == "Android")
+                if (Device.RuntimePlatform == Device.Android)
                 {
                     TargetRouting.ImageLayout = new Thickness(0, -9.8, 0, 0);
                 }
 
                 if (!TargetRouting.IsNotEndPoint)
                 {
-                    if (Device.RuntimePlatform == "iOS")
+                    if (Device.RuntimePlatform == Device.iOS)
                     {
                         TargetRouting.ImageLayout = new Thickness(5, 2, 0, 0);
                     }
                     TargetRouting.IsVisibleProgress = false;
                 }
 
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     TargetRouting.ImageScale = 0.65;
                 }
@@ -302,7 +302,7 @@ namespace RensaDex.View
                 
             } else 
             {
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     TargetRouting.ImageScale = 0.5;
                 }
@@ -417,7 +417,7 @@ namespace RensaDex.View
                 TargetRouting.StopNameFontAttributes = FontAttributes.Bold;
                 TargetRouting.BottomDistance = 0;
 
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     TargetRouting.NameFontSize = 18;
                     TargetRouting.TimeFontSize = 17;
@@ -435,7 +435,7 @@ namespace RensaDex.View
                 TargetRouting.FrameBorderColor = Color.Transparent;
                 TargetRouting.StopNameFontAttributes = FontAttributes.None;
 
-                if (Device.RuntimePlatform == "iOS")
+                if (Device.RuntimePlatform == Device.iOS)
                 {
                     TargetRouting.NameFontSize = 16;
                     TargetRouting.TimeFontSize = 15;
@@ -652,7 +652,7 @@ namespace RensaDex.View
                         // The message thread is stopped before the timetable is shown modally.
                         Helper.StopMessageThread();
                         IsGoingToTimeTable = true;
-                        if (Device.RuntimePlatform == "Android")
+                        if (Device.RuntimePlatform == Device.Android)
                         {
                             // Get Page color
                             Color BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor);

@@ -195,7 +195,7 @@ namespace RensaDex.View
 
             // The text is cleared before navigating on all platforms except Android. OnAppearing
             // clears it again when returning.
-            if (Device.RuntimePlatform != "Android")
+            if (Device.RuntimePlatform != Device.Android)
             {
                 TargetEntry.Text = "";
             }
@@ -520,7 +520,7 @@ namespace RensaDex.View
         private void TargetListView_Scrolled(object sender, ScrolledEventArgs e)
         {
             //hide keyboard when user scrolls the search results 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 if (TargetEntry.IsFocused)
                 {
