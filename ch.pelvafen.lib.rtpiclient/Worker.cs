@@ -40,11 +40,11 @@ namespace ch.pelvafen.lib.rtpiclient
         /// Main polling timer, created disabled; only the Itineraries and Routings states do any
         /// work on its ticks.
         /// </summary>
-        private Timer Thread;
+        private Timer PollingTimer;
         /// <summary>
         /// Message timer, started by Start only when online, fires every 60 seconds.
         /// </summary>
-        private Timer MessageThread;
+        private Timer MessageTimer;
         private string basinorigin;
         private string BasinsRequested;
         private HttpClient Client;
@@ -91,7 +91,7 @@ namespace ch.pelvafen.lib.rtpiclient
         {
             get
             {
-                return targetslist ?? null;
+                return targetslist;
             }
         }
 
@@ -99,7 +99,7 @@ namespace ch.pelvafen.lib.rtpiclient
         {
             get
             {
-                return basinslist ?? null;
+                return basinslist;
             }
         }
 
@@ -153,7 +153,7 @@ namespace ch.pelvafen.lib.rtpiclient
 
         #endregion
 
-        #region CONTRUCTOR
+        #region CONSTRUCTOR
 
         /// <summary>
         /// The constructor makes no network calls; Start must run before the route and stop lists
@@ -180,7 +180,7 @@ namespace ch.pelvafen.lib.rtpiclient
 
             // Created disabled, so no polling happens until LoadIteneraries or LoadRoutings turns
             // it on.
-            SetTimer(ref Thread, 1000, BackgroundTask);
+            SetTimer(ref PollingTimer, 1000, BackgroundTask);
         }
 
         #endregion
@@ -197,13 +197,13 @@ namespace ch.pelvafen.lib.rtpiclient
             {
                 // The stored checksum must be read before the stop request so the server can tell
                 // whether the cached stops are still current.
-                TargetsCRC = SetCRCFromDatabase();
+                TargetsCRC = GetCRCFromDatabase();
                 // Routes must load before stops, because the stop loader looks up each route by
                 // uid to build ttfn.
                 bool RouteDataAvailable = GetRoutesFromServer();
                 bool TargetDataAvailable = GetFullTargetsFromServer();
                 LoadMessagesFromServer();
-                SetTimer(ref MessageThread, 60000, BackgroundGetMessages, true);
+                SetTimer(ref MessageTimer, 60000, BackgroundGetMessages, true);
 
                 if (TargetDataAvailable && RouteDataAvailable)
                 {
@@ -265,7 +265,7 @@ namespace ch.pelvafen.lib.rtpiclient
         public List<Target> GetTargets()
         {
             ChangeStatus(Status.Targets);
-            Thread.Enabled = false;
+            PollingTimer.Enabled = false;
             return TargetList;
         }
 
@@ -354,7 +354,7 @@ namespace ch.pelvafen.lib.rtpiclient
             IsMapIteneraries = isMapIteneraries;
             TargetsIdsSelected = Ids;
             ChangeStatus(Status.Itineraries);
-            Thread.Enabled = true;
+            PollingTimer.Enabled = true;
         }
 
         public void LoadRoutings(Itenerary itenerary, bool isMapRouting = false)
@@ -362,8 +362,8 @@ namespace ch.pelvafen.lib.rtpiclient
             ItenerarySelected = itenerary;
             IsMapRouting = isMapRouting;
             ChangeStatus(Status.Routings);
-            Thread.Interval = 1000;
-            Thread.Enabled = true;
+            PollingTimer.Interval = 1000;
+            PollingTimer.Enabled = true;
         }
 
         /// <summary>
@@ -376,11 +376,11 @@ namespace ch.pelvafen.lib.rtpiclient
 
             if (rsp.validity == "OK")
             {
-                Thread.Interval = 5000;
+                PollingTimer.Interval = 5000;
             }
             else if (rsp.validity == "KO")
             {
-                Thread.Interval = 1000;
+                PollingTimer.Interval = 1000;
             }
         }
 
@@ -390,19 +390,19 @@ namespace ch.pelvafen.lib.rtpiclient
 
             if (rsp.validity == "OK")
             {
-                Thread.Interval = 5000;
+                PollingTimer.Interval = 5000;
             }
             else if (rsp.validity == "KO")
             {
-                Thread.Interval = 1000;
+                PollingTimer.Interval = 1000;
             }
         }
 
-        private void SetTimer(ref Timer Tim, int Interval, ElapsedEventHandler Event, bool EnableThread = false)
+        private void SetTimer(ref Timer Tim, int Interval, ElapsedEventHandler Event, bool Enabled = false)
         {
             Tim = new Timer(Interval) { AutoReset = true };
             Tim.Elapsed += Event;
-            Tim.Enabled = EnableThread;
+            Tim.Enabled = Enabled;
         }
 
         /// <summary>
@@ -411,17 +411,11 @@ namespace ch.pelvafen.lib.rtpiclient
         /// </summary>
         public bool StopMonitor()
         {
-            bool Response = false;
             String request = ServerUrl + "?data={source:'" + Source + "',destination:0,type:STOPMONITOR}";
             string contentResponse = ReadResponseContent(Client.GetAsync(request).Result).Result;
             ResponseMonitor res = JsonSerializer.Deserialize<ResponseMonitor>(contentResponse);
 
-            if (res.message == "OK")
-            {
-                Response = true;
-            }
-
-            return Response;
+            return res.message == "OK";
         }
 
         #endregion
@@ -501,7 +495,7 @@ namespace ch.pelvafen.lib.rtpiclient
                 saved &= Database.SaveTargetAsync(target);
             }
 
-            // Settings row 2 holds the stop checksum that SetCRCFromDatabase reads at the next
+            // Settings row 2 holds the stop checksum that GetCRCFromDatabase reads at the next
             // Start.
             if (saved) await Database.UpdateSettingsAsync(new SettingsDatabase()
             {
@@ -689,7 +683,7 @@ namespace ch.pelvafen.lib.rtpiclient
 
         private ResponseItinerary GetItenerariesFromServer(List<int> Ids)
         {
-            string request = "";
+            string request;
             if (IsMapIteneraries == false)
             {
                 request = ServerUrl + "?data={reqbasins:'" + BasinsRequested + "',basin:'" + basinorigin + "',source:'" + Source + "',destination:0,multiple:'1',type:GETITINERARIES,data:{parameters:[" + string.Join(",", Ids) + "]}}";
@@ -733,7 +727,7 @@ namespace ch.pelvafen.lib.rtpiclient
 
         private ResponseRouting GetRoutingFromServer(Itenerary itenerary)
         {
-            string request = "";
+            string request;
             if (IsMapRouting == false)
             {
                 request = ServerUrl + "?data={basin:'" + basinorigin + "',source:'" + Source + "',destination:0,type:GETROUTING,data:" + "{basin:'" + basinorigin + "',parameters:[" + itenerary.Target + "," + itenerary.Route + "," + itenerary.Dir + "]}}";
@@ -782,9 +776,7 @@ namespace ch.pelvafen.lib.rtpiclient
         private async Task<string> GetResponseContent(string request)
         {
 
-            HttpResponseMessage responseContent = null;
-
-            responseContent = Client.GetAsync(request).Result;
+            HttpResponseMessage responseContent = Client.GetAsync(request).Result;
 
             if (responseContent.Content == null) return null;
 
@@ -795,8 +787,7 @@ namespace ch.pelvafen.lib.rtpiclient
         {
             try
             {
-                string json = "";
-                json = await response.Content.ReadAsStringAsync();
+                string json = await response.Content.ReadAsStringAsync();
                 Output.WriteLog("ReadResponseContent", json);
                 return json;
             }
@@ -831,7 +822,7 @@ namespace ch.pelvafen.lib.rtpiclient
             {
                 JProperty res = result.ToObject<JProperty>();
                 string key = res.Name;
-                List<Route> items = JsonSerializer.Deserialize<List<Route>>((res.Value).ToString());
+                List<Route> items = JsonSerializer.Deserialize<List<Route>>(res.Value.ToString());
                 if (BasinsRequested == "FLP")
                 {
                     foreach (Route route in items)
@@ -869,7 +860,7 @@ namespace ch.pelvafen.lib.rtpiclient
 
             ProgressStatus = NewStatus;
             // Resets to one second so the next state gets a quick first poll.
-            Thread.Interval = 1000;
+            PollingTimer.Interval = 1000;
         }
 
         private void BackgroundTask(object sender, ElapsedEventArgs e)
@@ -904,7 +895,7 @@ namespace ch.pelvafen.lib.rtpiclient
         /// <summary>
         /// Reads settings row 2 and throws if the stored value is not a number.
         /// </summary>
-        private long SetCRCFromDatabase()
+        private long GetCRCFromDatabase()
         {
             SettingsDatabase CRC = Database.GetSettingByIdAsync(2).Result;
             if (CRC.Value != null)
