@@ -32,9 +32,7 @@ namespace RensaDex
             {
                 // Only Android tints the navigation bar with the configured tab color.
                 if (Device.RuntimePlatform == Device.Android) {
-                    Color tabColor = Color.FromHex(AppConfiguration.SelectedTabColor);
-                    var tempPage = new NavigationPage(new PrivacyPage(Worker, AppConfiguration)) { BarBackgroundColor = tabColor };
-                    MainPage = tempPage;
+                    MainPage = new NavigationPage(new PrivacyPage(Worker, AppConfiguration)) { BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor) };
                 } else {
                     MainPage = new NavigationPage(new PrivacyPage(Worker, AppConfiguration));
                 }

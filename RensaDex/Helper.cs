@@ -182,13 +182,7 @@ namespace RensaDex
         /// <returns></returns>
         public static Boolean IsInternetAvailable()
         {
-
-            Boolean hasInternet = false;
-            if (Connectivity.NetworkAccess == NetworkAccess.Internet)
-            {
-                hasInternet = true;
-            }
-            return hasInternet;
+            return Connectivity.NetworkAccess == NetworkAccess.Internet;
         }
 
         /// <summary>
@@ -361,7 +355,7 @@ namespace RensaDex
                 // The resource name is the default namespace plus the file name. A missing
                 // resource yields a null stream, the reader throws, and null is returned.
                 Stream stream = typeof(Configuration).GetTypeInfo().Assembly.GetManifestResourceStream("RensaDex.configuration.json");
-                string text = "";
+                string text;
                 using (var reader = new StreamReader(stream))
                 {
                     text = reader.ReadToEnd();
@@ -494,7 +488,7 @@ namespace RensaDex
         /// Shared by every banner. Elapsed runs on a thread-pool thread, which is why the scroll
         /// goes through BeginInvokeOnMainThread.
         /// </summary>
-        private static Timer MessageThread = new Timer();
+        private static Timer MessageTimer = new Timer();
         private static int ViewedMessages = 0;
 
         /// <summary>
@@ -514,7 +508,7 @@ namespace RensaDex
                 MessageFrame.IsVisible = false;
                 // Without the banner the list spans both grid rows; with it, only one.
                 Grid.SetRowSpan(CurrentListView, 2);
-                MessageThread.Enabled = false;
+                MessageTimer.Enabled = false;
                 return;
             }
 
@@ -525,14 +519,14 @@ namespace RensaDex
             FillLabelText(Messages, MessageLbl, ViewedMessages, MessagesNumber, MessageScrollView, MaxChar);
 
             ScrollToPosition DestinationPosition = ScrollToPosition.Start;
-            MessageThread.Enabled = true;
-            MessageThread.Interval = 5000;
+            MessageTimer.Enabled = true;
+            MessageTimer.Interval = 5000;
             // Per tick, a message of at most 99 characters scrolls straight to End and the index
             // advances. A longer one goes Start, Center, End over three ticks. The next message is
             // written on the tick after the advance, so short messages stay 5 s and long ones 15
             // s. The first message is written before the timer starts, so it stays 10 s when
             // short.
-            MessageThread.Elapsed += (sender, e) =>
+            MessageTimer.Elapsed += (sender, e) =>
             {
                 // The list is captured by reference. If it is emptied elsewhere, the banner hides
                 // on the main thread and the timer stops on the next tick.
@@ -543,7 +537,7 @@ namespace RensaDex
                         MessageFrame.IsVisible = false;
                         Grid.SetRowSpan(CurrentListView, 2);
                     });
-                    MessageThread.Enabled = false;
+                    MessageTimer.Enabled = false;
                     return;
                 }
 
@@ -579,12 +573,12 @@ namespace RensaDex
         /// <summary>
         /// Stop the messages banner rotation
         /// </summary>
-        public static void StopMessageThread()
+        public static void StopMessageTimer()
         {
-            MessageThread.Enabled = false;
+            MessageTimer.Enabled = false;
             // A fresh Timer drops every Elapsed handler that RenderMessagesBanner added. Disabling
             // alone would leave them firing on the next start.
-            MessageThread = new Timer();
+            MessageTimer = new Timer();
         }
 
         /// <summary>
@@ -695,8 +689,8 @@ namespace RensaDex
             // Keyed by message uid, so a message matching several routes or itineraries is
             // returned once.
             Dictionary<String, Message> TargetRouteMessage = new Dictionary<String, Message>();//To avoid double Message
-            List<Message> TRM = GetRouteMessages(worker);
-            foreach (Message message in TRM)
+            List<Message> RouteMessages = GetRouteMessages(worker);
+            foreach (Message message in RouteMessages)
             {
                 // The uids are split on commas without trimming, so "3, 4" matches route "3" but
                 // not "4".
@@ -713,7 +707,7 @@ namespace RensaDex
                 }
             }
 
-            return ConvertMessageDictionaryToList(TargetRouteMessage); ;
+            return ConvertMessageDictionaryToList(TargetRouteMessage);
         }
 
         /// <summary>
@@ -742,15 +736,15 @@ namespace RensaDex
 
             // Works like GetMessagesByRoute, but matches target uids against Identifier.Id.
             Dictionary<String, Message> TargetMessage = new Dictionary<String, Message>();//To avoid double Message
-            List<Message> TRM = GetTargetMessages(worker);
-            foreach (Message message in TRM)
+            List<Message> TargetMessages = GetTargetMessages(worker);
+            foreach (Message message in TargetMessages)
             {
-                String[] Routes = message.targetuid.Split(',');
-                foreach (string route in Routes)
+                String[] Targets = message.targetuid.Split(',');
+                foreach (string target in Targets)
                 {
                     foreach (Identifier t in Identifiers)
                     {
-                        if (route == t.Id && !TargetMessage.ContainsKey(message.uid))
+                        if (target == t.Id && !TargetMessage.ContainsKey(message.uid))
                         {
                             TargetMessage.Add(message.uid, message);
                         }

@@ -165,10 +165,7 @@ namespace RensaDex
                         if (Device.RuntimePlatform == Device.Android)
                         {
                             // On Android the navigation bar uses the selected tab colour.
-                            var colorBackground = Color.FromHex(AppConfiguration.SelectedTabColor);
-
-
-                            Children.Add(new NavigationPage(Tab) { Title = MenuItem.Title, IconImageSource = MenuItem.IconImageSource, BarBackgroundColor = colorBackground });
+                            Children.Add(new NavigationPage(Tab) { Title = MenuItem.Title, IconImageSource = MenuItem.IconImageSource, BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor) });
                         }
                         else
                         {

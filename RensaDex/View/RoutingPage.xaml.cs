@@ -173,7 +173,7 @@ namespace RensaDex.View
          */
         protected override void OnDisappearing()
         {
-            Helper.StopMessageThread();
+            Helper.StopMessageTimer();
             // Opening the map or the timetable sets a flag so that leaving for them is not handled
             // as going back. Going back reloads the iteneraries for this stop when the page was
             // opened from them, or otherwise switches the worker to favourites.
@@ -650,7 +650,7 @@ namespace RensaDex.View
                     if (Helper.IsInternetAvailable())
                     {
                         // The message thread is stopped before the timetable is shown modally.
-                        Helper.StopMessageThread();
+                        Helper.StopMessageTimer();
                         IsGoingToTimeTable = true;
                         if (Device.RuntimePlatform == Device.Android)
                         {

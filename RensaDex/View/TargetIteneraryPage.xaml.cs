@@ -763,7 +763,7 @@ namespace RensaDex.View
             if(!IsGoingToRouting && !IsGoingToTimetable)
             {
                 Worker.ChangeStatus(Worker.Status.Station);
-                Helper.StopMessageThread();
+                Helper.StopMessageTimer();
             }
 
             base.OnDisappearing();

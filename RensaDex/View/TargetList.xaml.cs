@@ -274,7 +274,7 @@ namespace RensaDex.View
             {
                 // The running banner thread is stopped before a new one is started, so two banners
                 // never rotate at once.
-                Helper.StopMessageThread();
+                Helper.StopMessageTimer();
 
                 // The banner is attached to whichever list is currently visible.
                 if (TargetListView.IsVisible)
@@ -294,7 +294,7 @@ namespace RensaDex.View
         {
             base.OnDisappearing();
             //Stop message on the background if message widget is visible
-            Helper.StopMessageThread();
+            Helper.StopMessageTimer();
         }
         #endregion
         #region NearMessage

@@ -166,7 +166,7 @@ namespace RensaDex.Tests
             // With no server to reach, the app's sleep throws (StopMonitor has no catch): the next start goes on.
             try { HeadlessHost.Invoke(Running.SendSleep); } catch (AggregateException) { }
             HeadlessHost.Invoke(() => worker.ChangeStatus(Worker.Status.Station));
-            HeadlessHost.Invoke(Helper.StopMessageThread);
+            HeadlessHost.Invoke(Helper.StopMessageTimer);
             HeadlessHost.WaitIdle();
             Running = null;
         }

@@ -196,7 +196,7 @@ namespace RensaDex.Tests
             }
             finally
             {
-                HeadlessHost.Invoke(Helper.StopMessageThread);
+                HeadlessHost.Invoke(Helper.StopMessageTimer);
             }
         }
 
