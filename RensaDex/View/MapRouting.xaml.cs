@@ -56,7 +56,7 @@ namespace RensaDex.View
             ChangeMapButton.IconImageSource = IconManager.Satellite;
 
             AppConfiguration = appConfiguration;
-            TargetsRouting = GetTargetDatabases();
+            TargetsRouting = GetAllTargets();
             RouteCode = routeCode;
 
             // The map stays hidden behind the activity indicator until the first batch arrives.
@@ -192,7 +192,7 @@ namespace RensaDex.View
             }
         }
 
-        private List<Target> GetTargetDatabases()
+        private List<Target> GetAllTargets()
         {
             return Worker.Database.GetAllTarget();
         }
@@ -201,7 +201,7 @@ namespace RensaDex.View
         /// Matches on identifier id, not name. Returns a copy holding only the matching identifier,
         /// or null.
         /// </summary>
-        private Target GetTargetByName(string uid)
+        private Target GetTargetByIdentifierId(string uid)
         {
             Target target = new Target();
 
@@ -239,8 +239,6 @@ namespace RensaDex.View
         private List<Position> GetAllBusPositions()
         {
             var BusPositions = new List<Position>();
-            NumberFormatInfo nfi = new NumberFormatInfo();
-            nfi.NumberDecimalSeparator = ".";
 
             foreach (Itenerary vehicle in Worker.ItenerariesList)
             {
@@ -295,14 +293,14 @@ namespace RensaDex.View
             RefreshBusPosition(BusPositions);
 
             Position last = new Position();
-            Position first = new Position();
+            Position center = new Position();
 
-            int firstStop = 0;
+            int stopIndex = 0;
             Polyline poly = new Polyline();
 
             foreach (RoutingTarget r in Worker.RoutingTargets)
             {
-                Target t = GetTargetByName(r.UID);
+                Target t = GetTargetByIdentifierId(r.UID);
 
                 // Both separators are accepted, so "46,52" and "46.52" both parse as 46.52.
                 var lat = double.Parse(t.Identifiers[0].Lat.Replace(',', '.'), nfi);
@@ -312,20 +310,19 @@ namespace RensaDex.View
                 // stays at (0,0).
                 if (t.Name == TargetName)
                 {
-                    first = new Position(lat, lon);
+                    center = new Position(lat, lon);
                 }
 
                 last = new Position(lat, lon);
 
-                CustomPin.CustomType customType = CustomPin.CustomType.Stop;
+                CustomPin.CustomType customType;
 
-                // firstStop is the stop's index. The first and last stops are termini, and a
-                // single stop is a terminus.
-                if (firstStop == 0)
+                // The first and last stops are termini, and a single stop is a terminus.
+                if (stopIndex == 0)
                 {
                     customType = CustomPin.CustomType.Terminus;
                 }
-                else if (firstStop == (Worker.RoutingTargets.Count - 1))
+                else if (stopIndex == (Worker.RoutingTargets.Count - 1))
                 {
                     customType = CustomPin.CustomType.Terminus;
                 }
@@ -334,7 +331,7 @@ namespace RensaDex.View
                     customType = CustomPin.CustomType.Stop;
                 }
 
-                firstStop += 1;
+                stopIndex += 1;
 
                 CustomPin pin = new CustomPin()
                 {
@@ -363,7 +360,7 @@ namespace RensaDex.View
 
             // Centring happens only on the first draw.
             if(IsFirstOpening)
-                CenterPositionOnMap(first);
+                CenterPositionOnMap(center);
         }
 
         void CenterPositionOnMap(Position position)

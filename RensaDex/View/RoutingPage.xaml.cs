@@ -88,11 +88,11 @@ namespace RensaDex.View
             IsGoingToMap = false;
             IsGoingToTimeTable = false;
 
-            SetiOSFontTitle();
+            SetTitleFontSize();
         }
 
 
-        private void SetiOSFontTitle()
+        private void SetTitleFontSize()
         {
             if (Device.RuntimePlatform == Device.iOS)
             {
@@ -536,7 +536,7 @@ namespace RensaDex.View
         }
 
 
-        private void IsRequestedTarget (RoutingTarget TargetRouting)
+        private void SetOnDemandTarget(RoutingTarget TargetRouting)
         {
             // On-demand flags are only looked up for basin "FLP". Matching is by stop name and the
             // last match wins. Rows with no match keep their previous IsOnDemandTarget.
@@ -571,7 +571,7 @@ namespace RensaDex.View
                     foreach (RoutingTarget TargetRouting in Worker.RoutingTargets)
                     {
                         SetTargetPointStatus(TargetRouting, RecordCount);
-                        IsRequestedTarget(TargetRouting);
+                        SetOnDemandTarget(TargetRouting);
                         
                         SetCircleStatus(TargetRouting);
 
@@ -627,10 +627,10 @@ namespace RensaDex.View
             if (e.SelectedItem != null)
             {
                 // Controllo
-                RoutingTarget Target = (RoutingTarget)e.SelectedItem;
+                RoutingTarget SelectedTarget = (RoutingTarget)e.SelectedItem;
                 // The last stop of the trip opens no timetable: the tap only clears the selection,
                 // so the row can be tapped again.
-                if (Target.UID == Worker.RoutingTargets[Worker.RoutingTargets.Count - 1].UID)
+                if (SelectedTarget.UID == Worker.RoutingTargets[Worker.RoutingTargets.Count - 1].UID)
                 {
                     RoutingListView.SelectedItem = null;
                     return;
@@ -645,8 +645,8 @@ namespace RensaDex.View
                     IsBusy = true;
                     string ExtRoute = Route.External;
                     string Direction = Helper.MapDirectionToText(Itenerary.Dir);
-                    string TargetCode = Target.Code;
-                    List<string> nextPage = new List<string> { ExtRoute, Direction, TargetCode };
+                    string TargetCode = SelectedTarget.Code;
+                    List<string> TimetableNameParts = new List<string> { ExtRoute, Direction, TargetCode };
                     if (Helper.IsInternetAvailable())
                     {
                         // The message thread is stopped before the timetable is shown modally.
@@ -654,18 +654,16 @@ namespace RensaDex.View
                         IsGoingToTimeTable = true;
                         if (Device.RuntimePlatform == Device.Android)
                         {
-                            // Get Page color
-                            Color BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor);
                             // Present modal
-                            await Navigation.PushModalAsync(new NavigationPage(new TimetablePage(Worker, nextPage, Target.Name))
+                            await Navigation.PushModalAsync(new NavigationPage(new TimetablePage(Worker, TimetableNameParts, SelectedTarget.Name))
                             {
-                                BarBackgroundColor = BarBackgroundColor
+                                BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor)
                             });
                         }
                         else
                         {
                             // Transparent colored Navigation Bar
-                            await Navigation.PushModalAsync(new NavigationPage(new TimetablePage(Worker, nextPage, Target.Name)));
+                            await Navigation.PushModalAsync(new NavigationPage(new TimetablePage(Worker, TimetableNameParts, SelectedTarget.Name)));
                         }
                     }
                     else
@@ -729,10 +727,8 @@ namespace RensaDex.View
             else
             {
                 // Rimuove dal database dei preferiti
-                FavoritesDatabase Favorite = new FavoritesDatabase();
                 // The favourite to delete is identified only by the itenerary's target UID.
-                Favorite.TargetUid = Itenerary.Target;
-                SQL.DeleteFavoriteAsyncByTargetUid(Favorite);
+                SQL.DeleteFavoriteAsyncByTargetUid(new FavoritesDatabase { TargetUid = Itenerary.Target });
             }
         }
     }

@@ -67,13 +67,13 @@ namespace RensaDex.View
             }
 
             FontSelected = Helper.GetRowHeigthByUserFont(DefaultListRow);
-            SetiOSFontTitle();
+            SetTitleFontSize();
 
             IsGoingToTimetable = false;
             IsGoingToRouting = false;
         }
 
-        private void SetiOSFontTitle()
+        private void SetTitleFontSize()
         {
             if (Device.RuntimePlatform == Device.iOS)
             {
@@ -176,13 +176,13 @@ namespace RensaDex.View
 
             foreach (Itenerary itenerary in iteneraries)
             {
-                Tuple<string, string> credentials = Tuple.Create(itenerary.RouteCode, itenerary.Dest);
-                if (lines.ContainsKey(credentials))
+                Tuple<string, string> lineKey = Tuple.Create(itenerary.RouteCode, itenerary.Dest);
+                if (lines.ContainsKey(lineKey))
                 {
-                    lines[credentials].Add(itenerary);
+                    lines[lineKey].Add(itenerary);
                 } else
                 {
-                    lines.Add(credentials, new List<Itenerary>() { itenerary });
+                    lines.Add(lineKey, new List<Itenerary>() { itenerary });
                 }
             }
             return lines;
@@ -317,16 +317,16 @@ namespace RensaDex.View
                 // Line-number text uses the platform's Large label size unless the user has
                 // enlarged fonts, where a fixed 20 (iOS) or 19 (Android) keeps the code inside the
                 // 60-unit frame.
-                double lineFontRow = Xamarin.Forms.Device.GetNamedSize(NamedSize.Large, typeof(Label));
+                double lineFontSize = Xamarin.Forms.Device.GetNamedSize(NamedSize.Large, typeof(Label));
 
                 if (FontSelected.HasIncreaseFont)
                 {
                     if (Device.RuntimePlatform == Device.iOS)
                     {
-                        lineFontRow = 20.0;
+                        lineFontSize = 20.0;
                     } else
                     {
-                        lineFontRow = 19.0;
+                        lineFontSize = 19.0;
                     }
                 }
 
@@ -351,7 +351,7 @@ namespace RensaDex.View
                     FontSize = Xamarin.Forms.FontAttributes.Bold,
                     InversePred = !IsTimePrevisioned,
                     IsVisibleInformation = false,
-                    LineFontSize = lineFontRow
+                    LineFontSize = lineFontSize
                 };
 
                 // Routes with an icon show the image; the rest show a coloured frame with the line
@@ -439,7 +439,7 @@ namespace RensaDex.View
         /// destination and route uid must both match. Prediction.Route must parse as a number in
         /// either branch.
         /// </summary>
-        private bool IsTheoriticalPrediction(RouteDirection Route, List<TargetItenerary> Predictions)
+        private bool IsTheoriticalPrediction(RouteDirection Direction, List<TargetItenerary> Predictions)
         {
             foreach (TargetItenerary Prediction in Predictions)
             {
@@ -448,7 +448,7 @@ namespace RensaDex.View
                     Identifier identifierTargetStop = Worker.GetTargetIdentifier(Prediction.Target);
                     Route routeReadedToTarget = Worker.GetRouteById(ushort.Parse(Prediction.Route));
                     //Check if theoretical prediction is the same that the target stop
-                    if ((routeReadedToTarget?.External + "_" + Helper.MapDirectionToText(Prediction.Dir) + "_" + identifierTargetStop.Code) == Route.ttfn || Route.des == Prediction.Destination)
+                    if ((routeReadedToTarget?.External + "_" + Helper.MapDirectionToText(Prediction.Dir) + "_" + identifierTargetStop.Code) == Direction.ttfn || Direction.des == Prediction.Destination)
                     {
                         return true;
                     }
@@ -457,7 +457,7 @@ namespace RensaDex.View
                 else
                 {
                     double routeId = double.Parse(Prediction.Route);
-                    if (Route.des == Prediction.Destination && Route.uid == routeId)
+                    if (Direction.des == Prediction.Destination && Direction.uid == routeId)
                     {
                         return true;
                     }
@@ -479,12 +479,12 @@ namespace RensaDex.View
         {
             // Directions whose destination is this stop itself are skipped, so a line ending here
             // never gets a "no schedule" row.
-            foreach (RouteDirection Route in TheoricTargets)
+            foreach (RouteDirection Direction in TheoricTargets)
             {
-                if (!IsTheoriticalPrediction(Route, Predictions) && Route.des != Target.Name)
+                if (!IsTheoriticalPrediction(Direction, Predictions) && Direction.des != Target.Name)
                 {
                     // Looked up by uid; a uid missing from Routes gets no row.
-                    Route routeToRealTimeTarget = GetRoutePropertiesByUid(Route.uid);
+                    Route routeToRealTimeTarget = GetRoutePropertiesByUid(Direction.uid);
                     if (routeToRealTimeTarget == null) continue;
 
                     // Placeholder row: the text of TextNoItenerarySchedule fills Time1 across all
@@ -492,7 +492,7 @@ namespace RensaDex.View
                     // timetable instead of the routing page.
                     TargetItenerary TargetIteneraryRealTime = new TargetItenerary
                     {
-                        Destination = Route.des,
+                        Destination = Direction.des,
                         Route = routeToRealTimeTarget.Uid.ToString(),
                         Line = routeToRealTimeTarget.Code,
                         ForegroundColor = "#" + routeToRealTimeTarget.Forecolor,
@@ -599,8 +599,7 @@ namespace RensaDex.View
             else
             {
                 // Deletion is keyed by the stop name only.
-                var Favorite = new FavoritesDatabase { Name = Target.Name };
-                await SQL.DeleteFavoriteAsync(Favorite);
+                await SQL.DeleteFavoriteAsync(new FavoritesDatabase { Name = Target.Name });
             }
         }
 
@@ -778,9 +777,8 @@ namespace RensaDex.View
                 // On Android the modal navigation bar takes the configured tab colour.
                 if (Device.RuntimePlatform == Device.Android)
                 {
-                    Color headerBarText = Xamarin.Forms.Color.FromHex(AppConfiguration.SelectedTabColor);
                     var timetablePage = new NavigationPage(new TimetablePage(Worker, Target.Identifiers, Target.Name));
-                    timetablePage.BarBackgroundColor = headerBarText;
+                    timetablePage.BarBackgroundColor = Color.FromHex(AppConfiguration.SelectedTabColor);
                     Navigation.PushModalAsync(timetablePage);
                 }
                 else

@@ -74,9 +74,9 @@ namespace RensaDex.View
                 DoneBtn.IconImageSource = IconManager.Done;
             }
 
-            string BUrl = "http://timetables.example/images/theoretical/";
+            string BaseUrl = "http://timetables.example/images/theoretical/";
             Grid.SetRowSpan(CarouselViewList, 2);
-            string url = Helper.GetUrlImage(BUrl, Attributes, "_", "png");
+            string url = Helper.GetUrlImage(BaseUrl, Attributes, "_", "png");
             RenderSinglePage(url);
 
             BindingContext = this;
@@ -98,16 +98,14 @@ namespace RensaDex.View
 
         private string GetImageUrl(Identifier identifier, RouteDirection routeDirection)
         {
-            string BUrl = "http://timetables.example/images/theoretical/";
-            string LineId = routeDirection.uid.ToString();
+            string BaseUrl = "http://timetables.example/images/theoretical/";
             string Direction = Helper.MapDirectionToText(routeDirection.dir.ToString());
-            // The uid is parsed as ushort, so a value above 65535 or a negative one throws here. A
-            // route missing from the loaded list gives no address.
-            Route route = Worker.GetRouteById(ushort.Parse(LineId));
+            // A route missing from the loaded list gives no address.
+            Route route = Worker.GetRouteById(routeDirection.uid);
             if (route == null) return null;
             // The order of these parts sets the file name: line, direction, then stop code.
             List<string> Params = new List<string> { route.External, Direction, identifier.Code };
-            return Helper.GetUrlImage(BUrl, Params, "_", "png");
+            return Helper.GetUrlImage(BaseUrl, Params, "_", "png");
         }
         /// <summary>
         /// Builds one image address per route direction of each identifier. Identifiers that share

@@ -25,10 +25,9 @@ namespace RensaDex.ViewModel
 
                     if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                     {
-                        Color color = Xamarin.Forms.Color.FromHex(configuration.SelectedTabColor);
                         // The push is not awaited, so the catch only sees errors raised before the
                         // call returns.
-                        Helper.ApplicationStack["RouteList"].PushModalAsync(new NavigationPage(new TimetablePage(url, $"{RensaDex.Resources.AppResource.TextRoute} {route}")) { BarBackgroundColor = color });
+                        Helper.ApplicationStack["RouteList"].PushModalAsync(new NavigationPage(new TimetablePage(url, $"{RensaDex.Resources.AppResource.TextRoute} {route}")) { BarBackgroundColor = Color.FromHex(configuration.SelectedTabColor) });
                     }
                     else
                     {
