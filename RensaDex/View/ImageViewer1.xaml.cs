@@ -89,11 +89,11 @@ namespace RensaDex.View
             return Image;
         }
 
-        private Tab GetTabByPageName(string ContentPage)
+        private Tab GetTabByPageName(string PageName)
         {
             foreach (Tab tab in AppConfiguration.Tabs)
             {
-                if (tab.ContentPage == ContentPage)
+                if (tab.ContentPage == PageName)
                 {
                     return tab;
                 }
@@ -108,8 +108,8 @@ namespace RensaDex.View
             {
                 // The tab whose ContentPage equals this page's name gives the file name added to
                 // ImageUrl.
-                Tab CloudItem = GetTabByPageName("ImageViewer1");
-                return Helper.GetImageFromServer(AppConfiguration.ImageUrl + "/" + CloudItem.Image);
+                Tab ImageTab = GetTabByPageName("ImageViewer1");
+                return Helper.GetImageFromServer(AppConfiguration.ImageUrl + "/" + ImageTab.Image);
             }
             else
             {

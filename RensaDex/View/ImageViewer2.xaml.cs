@@ -91,11 +91,11 @@ namespace RensaDex.View
             return Image;
         }
 
-        private Tab GetTabByPageName(string ContentPage)
+        private Tab GetTabByPageName(string PageName)
         {
             foreach (Tab tab in AppConfiguration.Tabs)
             {
-                if (tab.ContentPage == ContentPage)
+                if (tab.ContentPage == PageName)
                 {
                     return tab;
                 }
@@ -110,8 +110,8 @@ namespace RensaDex.View
             {
                 // Looks up the tab whose ContentPage is "ImageViewer2". Its Image name is appended
                 // to ImageUrl.
-                Tab CloudItem = GetTabByPageName("ImageViewer2");
-                return Helper.GetImageFromServer(AppConfiguration.ImageUrl + "/" + CloudItem.Image);
+                Tab ImageTab = GetTabByPageName("ImageViewer2");
+                return Helper.GetImageFromServer(AppConfiguration.ImageUrl + "/" + ImageTab.Image);
             }
             else
             {

@@ -21,7 +21,7 @@ namespace RensaDex.View
         private SQLConnector SqlConnector;
 
         //configure route selection
-        List<Model.Notification> RouteList;
+        List<Model.Notification> Notifications;
 
         List<Route> Routes;
 
@@ -68,7 +68,7 @@ namespace RensaDex.View
 
             //configure route selection
 
-            RouteList = new List<Model.Notification>();
+            Notifications = new List<Model.Notification>();
 
             // Blocks database writes from Toggled events raised while rows first bind to their
             // IsEnabled values. RenderList clears this flag at its end.
@@ -79,7 +79,7 @@ namespace RensaDex.View
             FontSelected = Helper.GetRowHeigthByUserFont(DefaultHeightListRow, 1);
 
             //execute main function
-            MainFunction();
+            LoadNotifications();
 
             //print on page
             RenderList();
@@ -88,10 +88,10 @@ namespace RensaDex.View
         /// <summary>
         /// Metodo principale per l'esecuzione della pagina
         /// </summary>
-        void MainFunction()
+        void LoadNotifications()
         {
             //reset list
-            RouteList.Clear();
+            Notifications.Clear();
 
             List<Route> Routes = Worker.GetRoutes(AppConfiguration.BasinOrigin);
 
@@ -111,27 +111,27 @@ namespace RensaDex.View
 
         void RenderList()
         {
-            // RouteList[0] is always the master entry built from the Uid 0 row. While it is on,
+            // Notifications[0] is always the master entry built from the Uid 0 row. While it is on,
             // only that row is shown and every route entry is switched off in memory.
-            if (RouteList[0].IsEnabled == true)
+            if (Notifications[0].IsEnabled == true)
             {
                 //render only first      
                 RouteNotificationList.RowHeight = FontSelected.RowHeight;
-                RouteNotificationList.ItemsSource = new List<Model.Notification> { RouteList[0] };
+                RouteNotificationList.ItemsSource = new List<Model.Notification> { Notifications[0] };
 
                 //disable others (no output)
-                for (int i = 1; i < RouteList.Count; i++)
+                for (int i = 1; i < Notifications.Count; i++)
                 {
                     // These entries are not rendered and no Toggled event fires for them, so this
                     // change is not written to the database.
-                    RouteList[i].IsEnabled = false;
+                    Notifications[i].IsEnabled = false;
                 }
             }
             else
             {
                 //Render full list
                 RouteNotificationList.RowHeight = FontSelected.RowHeight;
-                RouteNotificationList.ItemsSource = RouteList;
+                RouteNotificationList.ItemsSource = Notifications;
             }
 
             IsFirstOpen = false;
@@ -139,10 +139,8 @@ namespace RensaDex.View
 
         List<NotificationDatabase> GetCurrentConfiguration(List<Route> Routes)
         {
-            var notificationDatabase = SqlConnector.GetAllNotificationDatabase();
-
             //check if already exists
-            List<NotificationDatabase> NotificationList = notificationDatabase.Result;
+            List<NotificationDatabase> NotificationList = SqlConnector.GetAllNotificationDatabase().Result;
             // The table holds one row per route plus the master row (Uid 0), so a count of
             // Routes.Count + 1 means it is already set up. Any other count rebuilds it from the
             // current routes. For example, 12 routes need 13 rows.
@@ -165,12 +163,12 @@ namespace RensaDex.View
         void FillAllNotificationList()
         {
             //reset list
-            RouteList.Clear();
+            Notifications.Clear();
 
             //all notification setup
             NotificationDatabase AllNotification = SqlConnector.GetNotificationDatabaseByUid(0).Result;
             // Added first so that RenderList can find the master entry at index 0.
-            RouteList.Add(new Model.Notification
+            Notifications.Add(new Model.Notification
             {
                 Id = AllNotification.Uid,
                 RouteName = AppResource.TextEnableAllNotifications,
@@ -199,7 +197,7 @@ namespace RensaDex.View
                 {
                     if (!SelectedRoute.Uid.Equals(null))
                     {
-                        RouteList.Add(new Model.Notification
+                        Notifications.Add(new Model.Notification
                         {
                             Id = SelectedRoute.Uid,
                             RouteName = $"{AppResource.TextRoute} {route.ShortCode}",
@@ -236,13 +234,11 @@ namespace RensaDex.View
 
         async void UpdateNotificationConfiguration(Model.Notification SelectedItem)
         {
-            NotificationDatabase database = new NotificationDatabase
+            await SqlConnector.UpdateNotification(new NotificationDatabase
             {
                 Uid = SelectedItem.Id,
                 Status = SelectedItem.IsEnabled
-            };
-
-            await SqlConnector.UpdateNotification(database);
+            });
         }
 
         /// <summary>

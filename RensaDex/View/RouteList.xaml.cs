@@ -62,8 +62,7 @@ namespace RensaDex.View
             List<RouteRenderer> RouteCollection = new List<RouteRenderer>();
             foreach (Route route in Routes)
             {
-                RouteRenderer routeRenderer = ConvertRouteToRouteRenderer(route);
-                RouteCollection.Add(routeRenderer);
+                RouteCollection.Add(ConvertRouteToRouteRenderer(route));
             }
             
             SortRoutes(RouteCollection);
@@ -177,9 +176,9 @@ namespace RensaDex.View
             List<Target> Targets = new List<Target>();
             foreach (Target target in Worker.TargetList)
             {
-                Target TargetRenderer = new Target();
-                TargetRenderer.Identifiers = new List<Identifier>();
-                TargetRenderer.Name = target.Name;
+                Target RouteTarget = new Target();
+                RouteTarget.Identifiers = new List<Identifier>();
+                RouteTarget.Name = target.Name;
                 
                 foreach (Identifier identifier in target.Identifiers)
                 {
@@ -194,14 +193,14 @@ namespace RensaDex.View
                     string searchCriterion = string.Format(",{0},", SelectedItemRenderer.Uid);
                     if (identifier.Routes.Contains(searchCriterion))
                     {
-                        TargetRenderer.Identifiers.Add(identifier);
+                        RouteTarget.Identifiers.Add(identifier);
                     }
                 }
                 
                 // Stops with no identifier serving this route are left out of the list.
-                if (TargetRenderer.Identifiers.Count > 0)
+                if (RouteTarget.Identifiers.Count > 0)
                 {
-                    Targets.Add(TargetRenderer);
+                    Targets.Add(RouteTarget);
                 }
             }
             // Pushes on the navigation registered under "RouteList" in OnAppearing.

@@ -52,7 +52,7 @@ namespace RensaDex.View
             this.IsComingFromRoutePage = false;
             StackRootPage = "TargetList";
             
-            DefaultHeightListRow = (int)TargetListView.RowHeight;
+            DefaultHeightListRow = TargetListView.RowHeight;
             FontSelected = Helper.GetRowHeigthByUserFont(DefaultHeightListRow);
 
             // The route constructor never registers its key. Pushing from that page relies on
@@ -88,12 +88,12 @@ namespace RensaDex.View
             // This grouping takes the first character of Name, so an empty or null Name would
             // throw here. The groups are ordered by that letter, and the stops inside each group
             // by full name.
-            var FilteredTargets = targets.GroupBy(x => x.Name.Substring(0,1).ToUpper(), (alphabet, subList) => new GroupList(alphabet, subList.OrderBy(x => x.Name).ToList()))
+            var LetterGroups = targets.GroupBy(x => x.Name.Substring(0,1).ToUpper(), (alphabet, subList) => new GroupList(alphabet, subList.OrderBy(x => x.Name).ToList()))
                   .OrderBy(x => x.Title).ToList();
 
             List<TargetGrouped> TargetsGrouped = new List<TargetGrouped>();
 
-            foreach(GroupList l in FilteredTargets)
+            foreach(GroupList l in LetterGroups)
             {
                 TargetGrouped g = new TargetGrouped(l.Title, GroupHeight, AppConfiguration.SelectedTabColor);
 
@@ -140,7 +140,7 @@ namespace RensaDex.View
 
             string Term = TargetEntry.Text.Trim();
 
-            List<Target> List = new List<Target>();
+            List<Target> Matches = new List<Target>();
 
             //keep the text readable in dark mode
             Device.BeginInvokeOnMainThread(() => {
@@ -175,15 +175,15 @@ namespace RensaDex.View
                     {
                         if (t.Name.ToLower().Contains(Term.ToLower()))
                         {
-                            List.Add(t);
+                            Matches.Add(t);
                         }
                         else if (computeSimilarity.CalculateSimilarity(t.Name.ToLower(), Term.ToLower()) >= 0.6)
                         {
-                            List.Add(t);
+                            Matches.Add(t);
                         }
                     }
                 }
-                this.TargetListView.ItemsSource = SetListItems(List);
+                this.TargetListView.ItemsSource = SetListItems(Matches);
             }
         }
         #endregion
@@ -269,8 +269,8 @@ namespace RensaDex.View
         }
         private void RenderMessages()
         {
-            List<ch.pelvafen.lib.rtpiclient.Model.Message> testMessage = Helper.GetGeneralMessages(Worker);
-            if (testMessage.Count > 0)
+            List<ch.pelvafen.lib.rtpiclient.Model.Message> GeneralMessages = Helper.GetGeneralMessages(Worker);
+            if (GeneralMessages.Count > 0)
             {
                 // The running banner thread is stopped before a new one is started, so two banners
                 // never rotate at once.
@@ -280,11 +280,11 @@ namespace RensaDex.View
                 if (TargetListView.IsVisible)
                 {
 
-                    Helper.RenderMessagesBanner(testMessage, MessageFrame, TargetListView, MessageLbl, MessageScrollView, MessagesNumber, AppConfiguration.MessageMaxChar);
+                    Helper.RenderMessagesBanner(GeneralMessages, MessageFrame, TargetListView, MessageLbl, MessageScrollView, MessagesNumber, AppConfiguration.MessageMaxChar);
                 }
                 else
                 {
-                    Helper.RenderMessagesBanner(testMessage, MessageFrame, NearestTargetListView, MessageLbl, MessageScrollView, MessagesNumber, AppConfiguration.MessageMaxChar);
+                    Helper.RenderMessagesBanner(GeneralMessages, MessageFrame, NearestTargetListView, MessageLbl, MessageScrollView, MessagesNumber, AppConfiguration.MessageMaxChar);
                 }
 
             }
@@ -412,7 +412,7 @@ namespace RensaDex.View
                     foreach (Target t in Worker.TargetList)
                     {
                         bool TargetLocationFound = false;
-                        double distance = -1;
+                        double nearestDistance = -1;
                         foreach (Identifier id in t.Identifiers)
                         {
                             // Lat and Lon are sent with a "." separator, so they are parsed with
@@ -425,16 +425,16 @@ namespace RensaDex.View
 
                             // A stop with several identifiers inside the radius keeps the smallest
                             // distance, so identifiers at 120 m and 80 m give 80 m in either order.
-                            if (Distance <= RadiusLimit && (distance < 0 || Distance < distance))
+                            if (Distance <= RadiusLimit && (nearestDistance < 0 || Distance < nearestDistance))
                             {
                                 TargetLocationFound = true;
-                                distance = Distance;
+                                nearestDistance = Distance;
                             }
                         }
 
                         if (TargetLocationFound)
                         {
-                            NearestTargets.Add(new NearestTarget { TargetName = t.Name, Distance = String.Format("{0}", distance), CurrentTarget = t });
+                            NearestTargets.Add(new NearestTarget { TargetName = t.Name, Distance = String.Format("{0}", nearestDistance), CurrentTarget = t });
                         }
                     }
                 }
@@ -457,17 +457,17 @@ namespace RensaDex.View
             {
                 try
                 {
-                    double km = double.Parse(n.Distance);
-                    // The value here is in metres, despite the name km. For example, 1530 becomes
-                    // "1.5 km" and 840 becomes "840 m". Exactly 1000 stays in metres as "1000 m".
-                    if (km > 1000)
+                    double distance = double.Parse(n.Distance);
+                    // The value here is in metres. For example, 1530 becomes "1.5 km" and 840 becomes
+                    // "840 m". Exactly 1000 stays in metres as "1000 m".
+                    if (distance > 1000)
                     {
-                        km = km / 1000;
-                        n.Distance = String.Format("{0} km", Math.Round(km, 1));
+                        distance = distance / 1000;
+                        n.Distance = String.Format("{0} km", Math.Round(distance, 1));
                     }
                     else
                     {
-                        n.Distance = String.Format("{0} m", Math.Round(km, 0));
+                        n.Distance = String.Format("{0} m", Math.Round(distance, 0));
                     }
 
                 }
