@@ -649,7 +649,7 @@ namespace RensaDex.View
                     List<string> TimetableNameParts = new List<string> { ExtRoute, Direction, TargetCode };
                     if (Helper.IsInternetAvailable())
                     {
-                        // The message thread is stopped before the timetable is shown modally.
+                        // The message timer is stopped before the timetable is shown modally.
                         Helper.StopMessageTimer();
                         IsGoingToTimeTable = true;
                         if (Device.RuntimePlatform == Device.Android)

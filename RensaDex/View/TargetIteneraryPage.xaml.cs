@@ -754,8 +754,8 @@ namespace RensaDex.View
         }
 
         /// <summary>
-        /// Leaving for the routing or timetable page keeps the Worker status and message thread
-        /// running; any other exit resets the status and stops the message thread.
+        /// Leaving for the routing or timetable page keeps the Worker status and message timer
+        /// running; any other exit resets the status and stops the message timer.
         /// </summary>
         protected override void OnDisappearing()
         {

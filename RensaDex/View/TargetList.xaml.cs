@@ -272,7 +272,7 @@ namespace RensaDex.View
             List<ch.pelvafen.lib.rtpiclient.Model.Message> GeneralMessages = Helper.GetGeneralMessages(Worker);
             if (GeneralMessages.Count > 0)
             {
-                // The running banner thread is stopped before a new one is started, so two banners
+                // The running banner timer is stopped before a new one is started, so two banners
                 // never rotate at once.
                 Helper.StopMessageTimer();
 
