@@ -412,10 +412,18 @@ namespace ch.pelvafen.lib.rtpiclient
         public bool StopMonitor()
         {
             String request = ServerUrl + "?data={source:'" + Source + "',destination:0,type:STOPMONITOR}";
-            string contentResponse = ReadResponseContent(Client.GetAsync(request).Result).Result;
-            ResponseMonitor res = JsonSerializer.Deserialize<ResponseMonitor>(contentResponse);
+            try
+            {
+                string contentResponse = ReadResponseContent(Client.GetAsync(request).Result).Result;
+                ResponseMonitor res = JsonSerializer.Deserialize<ResponseMonitor>(contentResponse);
 
-            return res.message == "OK";
+                return res.message == "OK";
+            }
+            catch (Exception ex)
+            {
+                Output.WriteLog("StopMonitor", ex.Message);
+                return false;
+            }
         }
 
         #endregion

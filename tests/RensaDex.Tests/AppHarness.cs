@@ -163,8 +163,7 @@ namespace RensaDex.Tests
             worker.ItenerariesReceived = null;
             worker.RoutingReceived = null;
             worker.MessagesReceived = null;
-            // With no server to reach, the app's sleep throws (StopMonitor has no catch): the next start goes on.
-            try { HeadlessHost.Invoke(Running.SendSleep); } catch (AggregateException) { }
+            HeadlessHost.Invoke(Running.SendSleep);
             HeadlessHost.Invoke(() => worker.ChangeStatus(Worker.Status.Station));
             HeadlessHost.Invoke(Helper.StopMessageTimer);
             HeadlessHost.WaitIdle();

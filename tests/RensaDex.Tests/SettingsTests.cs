@@ -219,6 +219,7 @@ namespace RensaDex.Tests
             Assert.Same(stops, Top(app));
             Assert.Contains(HostLogSince(mark), l => l.StartsWith(noConnection));
             Assert.Empty(Items<RouteRenderer>(Find<ListView>(Tab<RouteList>(app, AppResource.TextRoutes), "RoutesListView")));
+            HeadlessHost.Invoke(app.SendSleep);
         }
     }
 }
